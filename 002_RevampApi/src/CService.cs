@@ -1,0 +1,22 @@
+using System.Web;
+using RevampApi.Models;
+using RevampApi.App_Code.AppModel;
+
+namespace RevampApi
+{
+     /// <summary>
+     /// Reports whether a vendor's remote API is reachable.
+     /// </summary>
+     public  class CService
+    {
+         /// <summary>
+         /// An unknown vendor ID gives a null service from the factory and throws here.
+         /// </summary>
+         public ServiceStatus IsVendorAPIActive(string strVendorID)
+         {
+             CVendorServiceFactory cVendorServiceFactory = new CVendorServiceFactory();
+             CVendorService cVendorService = cVendorServiceFactory.CreateService(strVendorID);
+             return cVendorService.IsActive();
+         }
+    }
+}

@@ -1,0 +1,43 @@
+using System.Diagnostics;
+
+namespace RevampBrasavikService
+{
+	/// <summary>
+	/// Timer callback that runs one import pass at a time.
+	/// </summary>
+	class CServiceTimer
+	{
+		private bool m_Processing = false;
+		private bool Processing
+		{
+			get { return m_Processing; }
+			set { m_Processing = value; }
+		}
+
+		public CServiceTimer ()
+		{
+			Processing = false;
+		}
+
+		public void OnTimer (object stateInfo)
+		{
+			// Skips a tick while the previous pass is still running, so passes never overlap.
+			if (Processing)
+			{
+				return;
+			}
+
+			Processing = true;
+
+			CLogEvent evt = new CLogEvent();
+			evt.LogEvent(CLogEvent.EventMessage.nTIMER_START, EventLogEntryType.Information);
+
+			CBrasavikXfer brasavikXfer = new CBrasavikXfer();
+
+			brasavikXfer.ImportData();
+
+			Processing = false;
+			evt.LogEvent(CLogEvent.EventMessage.nTIMER_DONE, EventLogEntryType.Information);
+		}
+	}
+}
