@@ -32,7 +32,7 @@ namespace RevampService
                 if (!section.SectionInformation.IsProtected)
                 {
                     section.SectionInformation.ProtectSection("DataProtectionConfigurationProvider");
-                    oConfig.Save();
+                    oConfig.Save(ConfigurationSaveMode.Full);
                 }
             }
             catch (Exception dEx)
