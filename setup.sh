@@ -9,7 +9,8 @@ if ! command -v mono-service >/dev/null || ! command -v pg_ctlcluster >/dev/null
 fi
 
 # PostgreSQL stands in for the Oracle server.
-pg_ctlcluster 15 main start 2>/dev/null || true
+pg_ctlcluster 15 main start >/dev/null 2>&1 || true
+export PGOPTIONS=--client-min-messages=warning
 until pg_isready -q -h 127.0.0.1; do sleep 1; done
 su postgres -c "psql -q -tc \"select 1 from pg_roles where rolname = 'revamp'\" | grep -q 1 || psql -q -c \"create role revamp login password 'revamp'\""
 for db in revamp revamp_test; do

@@ -53,7 +53,7 @@ namespace RevampBrasavikService
                     // decrypted here.
                     section.SectionInformation.ProtectSection("DataProtectionConfigurationProvider");
 
-                    configurationFile.Save();
+                    configurationFile.Save(ConfigurationSaveMode.Full);
                 }
             }
             catch (Exception EX)

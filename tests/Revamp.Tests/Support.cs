@@ -1,9 +1,14 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Xml;
+using AvxApi;
+using Newtonsoft.Json.Linq;
 using Npgsql;
 using Xunit;
 
@@ -57,6 +62,57 @@ namespace Revamp.Tests
             }
         }
 
+        /// <summary>
+        /// Empties the tables the jobs write and sets the given system parameters.
+        /// </summary>
+        public static void ResetDatabase(params string[] nameValues)
+        {
+            Sql("truncate system_parameters, patient_vendor, cpap_session, cpap_usage");
+            for (int i = 0; i < nameValues.Length; i += 2)
+                Sql("insert into system_parameters values (@p0, @p1)", nameValues[i], nameValues[i + 1]);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int nPort = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return nPort;
+        }
+
+        /// <summary>
+        /// Starts the AvxApi stand-in in-process on the patients given, with credentials
+        /// revamp:avx-test; returns its base address.
+        /// </summary>
+        public static string StartAvx(JArray patients, out CAvxApiServer server)
+        {
+            string strFile = Path.GetTempFileName();
+            File.WriteAllText(strFile, new JObject { ["credentials"] = "revamp:avx-test", ["releaseVersion"] = "9.1-test", ["patients"] = patients }.ToString());
+            int nPort = FreePort();
+            server = new CAvxApiServer(nPort, strFile);
+            server.Start();
+            return "http://127.0.0.1:" + nPort + "/";
+        }
+
+        public static JObject AvxPatient(string strEcn, string strSerial, string strDob, params JObject[] sessions)
+        {
+            return new JObject { ["ecn"] = strEcn, ["orgID"] = "ORG-T", ["serialNo"] = strSerial, ["dob"] = strDob, ["sessionData"] = new JArray(sessions) };
+        }
+
+        /// <summary>
+        /// A session <paramref name="nDaysAgo"/> days before today, with one mask-on/off pair.
+        /// </summary>
+        public static JObject AvxSession(int nDaysAgo, string strDuration = "420", int nMaskOff = 1)
+        {
+            string strDate = DateTime.Today.AddDays(-nDaysAgo).ToString("yyyy-MM-dd");
+            return JObject.Parse("{'sessionDate':'" + strDate + "','receiptTime':'" + strDate + "T09:00:00Z'," +
+                "'deviceID':{'mode':'CPAP','device':{'serialNo':'S-1','deviceType':'37043','deviceTypeDesc':'AirSense'}}," +
+                "'usage':{'duration':'" + strDuration + "','maskOn':['" + strDate + "T22:00:00']," +
+                "'maskOff':" + new JArray(Enumerable.Repeat(strDate + "T23:00:00", nMaskOff)) + "}," +
+                "'clinicalMetrics':{'leak':{'95':'12.5','50':'4','max':'30'}},'respEvents':{'AHI':'2.5'}}");
+        }
+
         public static long Count(string strSql, params object[] args)
         {
             return Convert.ToInt64(Sql(strSql, args));
@@ -76,8 +132,14 @@ namespace Revamp.Tests
             string strConfig = Path.Combine(strDir, strExe + ".config");
             XmlDocument doc = new XmlDocument();
             doc.Load(strConfig);
-            foreach (XmlElement add in doc.SelectNodes("/configuration/connectionStrings/add"))
-                add.SetAttribute("connectionString", add.GetAttribute("connectionString").Replace("Database=revamp;", "Database=revamp_test;"));
+            // The test's own connection strings, in place of the (maybe already protected) ones.
+            XmlElement conns = (XmlElement)doc.SelectSingleNode("/configuration/connectionStrings");
+            conns.RemoveAllAttributes();
+            conns.InnerXml = string.Join("", ConfigurationManager.ConnectionStrings.Cast<ConnectionStringSettings>()
+                .Where(c => c.Name.StartsWith("DBConnString") || c.Name == "ZentevikDataDir")
+                .Select(c => "<add name=\"" + c.Name + "\" connectionString=\"" + c.ConnectionString + "\" />"));
+            if (doc.SelectSingleNode("/configuration/appSettings/add[@key='APP_TARGET_ENV']") != null)
+                SetAppSetting(doc, "APP_TARGET_ENV", "TEST");
             editConfig?.Invoke(doc);
             doc.Save(strConfig);
 
