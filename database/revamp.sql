@@ -207,3 +207,190 @@ create or replace function pck_xfer.importbrasavikcpapusage(pi_ncpapid bigint, p
 returns void language sql as $$
     insert into cpap_usage (cpap_id, mask_on, mask_off) values (pi_ncpapid, pi_vmaskon, pi_vmaskoff);
 $$;
+
+-- Zentevik (vendor 1): the files recorded, and what each patient of a file brought.
+create table if not exists data_file (
+    vendor_id  bigint not null,
+    data_name  text not null,
+    data       text,
+    created_at timestamptz not null default now(),
+    primary key (vendor_id, data_name)
+);
+
+create table if not exists zentevik_xfer (
+    xfer_id        bigserial primary key,
+    file_name      text,
+    external_id    text not null,
+    first_name     text,
+    last_name      text,
+    middle_name    text,
+    facility_id    text,
+    patient_id     text,
+    transferred_at timestamptz,
+    created_at     timestamptz not null default now()
+);
+
+create table if not exists zentevik_profile (
+    xfer_id      bigint not null references zentevik_xfer on delete cascade,
+    setup_date   text,
+    start_of_day text
+);
+
+create table if not exists zentevik_prescription (
+    xfer_id           bigint not null references zentevik_xfer on delete cascade,
+    device_issued     timestamptz,
+    model             text,
+    serial            text,
+    therapy_mode      text,
+    use_modem         text,
+    humidifer         text,
+    min_cpap_pressure text,
+    max_cpap_pressure text
+);
+
+create table if not exists zentevik_day (
+    xfer_id   bigint not null references zentevik_xfer on delete cascade,
+    time_zone text,
+    day_start timestamptz,
+    day_end   timestamptz,
+    totalconntime text,
+    totalblowertime text,
+    apneahypoindex text,
+    apneaidx text,
+    hypopneaindx text,
+    obstrairapneaidx text,
+    clearairwapneaidx text,
+    flowlimitidx text,
+    vibratorysnoreidx text,
+    reraidx text,
+    pctperiodbreath text,
+    averageleak text,
+    maximumleak text,
+    leak_90pct text,
+    totallargeleakduration text,
+    avgcpappressure text,
+    maxcpappressure text,
+    mincpappressure text,
+    cpappressure_90pct text,
+    totclasshumidtime text,
+    totsystemonehumidtime text,
+    totheatedtubehumidtime text,
+    totpassoverhumidtime text,
+    totdisconnectedhumidtime text,
+    toterrorhumiditime text,
+    averagehumidsetting text,
+    averageambienttemp text,
+    averageambienthumid text
+);
+
+create table if not exists zentevik_session (
+    xfer_id             bigint not null references zentevik_xfer on delete cascade,
+    device_therapy_mode text,
+    event_name          text,
+    time_zone           text,
+    event_start         timestamptz,
+    event_end           timestamptz
+);
+
+create or replace function pck_xfer.existsdatafile(pi_nvendorid bigint, pi_vdataname text, out po_nexists bigint)
+language sql stable as $$
+    select count(*) from data_file d where d.vendor_id = pi_nvendorid and d.data_name = pi_vdataname;
+$$;
+
+create or replace function pck_xfer.putdatafile(pi_nvendorid bigint, pi_vdataname text, pi_cldata text)
+returns void language sql as $$
+    insert into data_file (vendor_id, data_name, data) values (pi_nvendorid, pi_vdataname, pi_cldata)
+    on conflict (vendor_id, data_name) do update set data = excluded.data, created_at = now();
+$$;
+
+-- A transfer for one patient of a file; PATIENTID is the patient linked to that external ID, if any.
+create or replace function pck_xfer.importzentevikpatientrs(pi_vfilename text, pi_vexternalid text, pi_vfirstname text,
+    pi_vlastname text, pi_vmiddlename text, pi_vfacilityid text)
+returns table (xferid bigint, patientid text)
+language sql as $$
+    insert into zentevik_xfer (file_name, external_id, first_name, last_name, middle_name, facility_id)
+    values (pi_vfilename, pi_vexternalid, pi_vfirstname, pi_vlastname, pi_vmiddlename, pi_vfacilityid)
+    returning xfer_id, (select v.patient_id from patient_vendor v where v.vendor_id = 1 and v.external_id = pi_vexternalid);
+$$;
+
+create or replace function pck_xfer.importzentevikprofile(pi_vfilename text, pi_vexternalid text, pi_nxferid bigint,
+    pi_vsetupdate text, pi_vstartofday text)
+returns void language sql as $$
+    insert into zentevik_profile (xfer_id, setup_date, start_of_day) values (pi_nxferid, pi_vsetupdate, pi_vstartofday);
+$$;
+
+create or replace function pck_xfer.importzentevikprescription(pi_vfilename text, pi_vexternalid text, pi_nxferid bigint,
+    pi_dtdeviceissueddate timestamptz, pi_vmodel text, pi_vserial text, pi_vtherapymode text, pi_vusemodem text,
+    pi_vhumidifer text, pi_vmincpappressure text, pi_vmaxcpappressure text)
+returns void language sql as $$
+    insert into zentevik_prescription (xfer_id, device_issued, model, serial, therapy_mode, use_modem, humidifer, min_cpap_pressure, max_cpap_pressure)
+    values (pi_nxferid, pi_dtdeviceissueddate, pi_vmodel, pi_vserial, pi_vtherapymode, pi_vusemodem, pi_vhumidifer, pi_vmincpappressure, pi_vmaxcpappressure);
+$$;
+
+create or replace function pck_xfer.importzentevikday(pi_vfilename text, pi_vexternalid text, pi_nxferid bigint,
+    pi_vpatfacilityid text, pi_vpattimezone text, pi_dtdaystart timestamptz, pi_dtdayend timestamptz,
+    pi_vtotalconntime text,
+    pi_vtotalblowertime text,
+    pi_vapneahypoindex text,
+    pi_vapneaidx text,
+    pi_vhypopneaindx text,
+    pi_vobstrairapneaidx text,
+    pi_vclearairwapneaidx text,
+    pi_vflowlimitidx text,
+    pi_vvibratorysnoreidx text,
+    pi_vreraidx text,
+    pi_vpctperiodbreath text,
+    pi_vaverageleak text,
+    pi_vmaximumleak text,
+    pi_v90pctleak text,
+    pi_vtotallargeleakduration text,
+    pi_vavgcpappressure text,
+    pi_vmaxcpappressure text,
+    pi_vmincpappressure text,
+    pi_v90pctcpappressure text,
+    pi_vtotclasshumidtime text,
+    pi_vtotsystemonehumidtime text,
+    pi_vtotheatedtubehumidtime text,
+    pi_vtotpassoverhumidtime text,
+    pi_vtotdisconnectedhumidtime text,
+    pi_vtoterrorhumiditime text,
+    pi_vaveragehumidsetting text,
+    pi_vaverageambienttemp text,
+    pi_vaverageambienthumid text)
+returns void language sql as $$
+    insert into zentevik_day (xfer_id, time_zone, day_start, day_end, totalconntime, totalblowertime, apneahypoindex, apneaidx, hypopneaindx, obstrairapneaidx, clearairwapneaidx, flowlimitidx, vibratorysnoreidx, reraidx, pctperiodbreath, averageleak, maximumleak, leak_90pct, totallargeleakduration, avgcpappressure, maxcpappressure, mincpappressure, cpappressure_90pct, totclasshumidtime, totsystemonehumidtime, totheatedtubehumidtime, totpassoverhumidtime, totdisconnectedhumidtime, toterrorhumiditime, averagehumidsetting, averageambienttemp, averageambienthumid)
+    values (pi_nxferid, pi_vpattimezone, pi_dtdaystart, pi_dtdayend, pi_vtotalconntime, pi_vtotalblowertime, pi_vapneahypoindex, pi_vapneaidx, pi_vhypopneaindx, pi_vobstrairapneaidx, pi_vclearairwapneaidx, pi_vflowlimitidx, pi_vvibratorysnoreidx, pi_vreraidx, pi_vpctperiodbreath, pi_vaverageleak, pi_vmaximumleak, pi_v90pctleak, pi_vtotallargeleakduration, pi_vavgcpappressure, pi_vmaxcpappressure, pi_vmincpappressure, pi_v90pctcpappressure, pi_vtotclasshumidtime, pi_vtotsystemonehumidtime, pi_vtotheatedtubehumidtime, pi_vtotpassoverhumidtime, pi_vtotdisconnectedhumidtime, pi_vtoterrorhumiditime, pi_vaveragehumidsetting, pi_vaverageambienttemp, pi_vaverageambienthumid);
+$$;
+
+create or replace function pck_xfer.importzenteviksession(pi_vfilename text, pi_vexternalid text, pi_nxferid bigint,
+    pi_vpatfacilityid text, pi_vdevicetherapymode text, pi_veventname text, pi_vpattimezone text,
+    pi_dteventstart timestamptz, pi_dteventend timestamptz)
+returns void language sql as $$
+    insert into zentevik_session (xfer_id, device_therapy_mode, event_name, time_zone, event_start, event_end)
+    values (pi_nxferid, pi_vdevicetherapymode, pi_veventname, pi_vpattimezone, pi_dteventstart, pi_dteventend);
+$$;
+
+-- Records the transfer of a file's data to the linked patient.
+create or replace function pck_xfer.xferzentevikcpap(pi_vfilename text, pi_vexternalid text, pi_nxferid bigint, pi_vpatientid text)
+returns void language sql as $$
+    update zentevik_xfer x set patient_id = pi_vpatientid, transferred_at = now() where x.xfer_id = pi_nxferid;
+$$;
+
+-- Transfers the earlier imports whose external ID has since been linked to a patient.
+create or replace function pck_xfer.researchzentevikdevice()
+returns void language sql as $$
+    update zentevik_xfer x set patient_id = v.patient_id, transferred_at = now()
+      from patient_vendor v
+     where x.patient_id is null and v.vendor_id = 1 and v.external_id = x.external_id;
+$$;
+
+-- Imported Zentevik patients whose prescribed device has that serial, at that clinic.
+create or replace function pck_api.searchexternalidwithzentevik(pi_vdevicesn text, pi_vclinicid text)
+returns table (external_id text, patient_data text)
+language sql stable as $$
+    select distinct x.external_id, concat_ws(' ', x.first_name, x.middle_name, x.last_name)
+      from zentevik_xfer x
+      join zentevik_prescription p on p.xfer_id = x.xfer_id
+     where p.serial = pi_vdevicesn and x.facility_id = pi_vclinicid
+     order by 1;
+$$;

@@ -57,7 +57,7 @@ namespace RevampZentevikService
                     section.SectionInformation.ProtectSection("DataProtectionConfigurationProvider");
 
                     // Save the current configuration.
-                    config.Save();
+                    config.Save(ConfigurationSaveMode.Full);
                 }//if
             }
             catch (Exception e)

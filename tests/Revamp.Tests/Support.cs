@@ -67,7 +67,7 @@ namespace Revamp.Tests
         /// </summary>
         public static void ResetDatabase(params string[] nameValues)
         {
-            Sql("truncate system_parameters, patient_vendor, cpap_session, cpap_usage");
+            Sql("truncate system_parameters, patient_vendor, cpap_session, cpap_usage, data_file, zentevik_xfer cascade");
             for (int i = 0; i < nameValues.Length; i += 2)
                 Sql("insert into system_parameters values (@p0, @p1)", nameValues[i], nameValues[i + 1]);
         }
