@@ -3,10 +3,14 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-if ! command -v mono-service >/dev/null || ! command -v pg_ctlcluster >/dev/null; then
-  apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete mono-4.0-service postgresql >/dev/null
-fi
+# Mono with mono-service and mcs, PostgreSQL, OpenSSH's sshd, nginx and fastcgi-mono-server4.
+for cmd in mono-service mcs pg_ctlcluster sshd nginx fastcgi-mono-server4; do
+  if ! PATH=$PATH:/usr/sbin command -v $cmd >/dev/null; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete mono-4.0-service postgresql openssh-server nginx mono-fastcgi-server4 >/dev/null
+    break
+  fi
+done
 
 # PostgreSQL stands in for the Oracle server.
 pg_ctlcluster 15 main start >/dev/null 2>&1 || true
@@ -20,10 +24,6 @@ done
 
 # SFTP server for the Zentevik service: OpenSSH's sshd on 127.0.0.1:2222 with its own config and
 # host key, and the login zentevik whose outbound folder receives the vendor's files.
-if ! command -v sshd >/dev/null; then
-  apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq openssh-server >/dev/null
-fi
 mkdir -p /etc/revamp-sshd /run/sshd
 [ -f /etc/revamp-sshd/ssh_host_ed25519_key ] || ssh-keygen -q -t ed25519 -N '' -f /etc/revamp-sshd/ssh_host_ed25519_key
 cat > /etc/revamp-sshd/sshd_config <<'CONF'

@@ -394,3 +394,12 @@ language sql stable as $$
      where p.serial = pi_vdevicesn and x.facility_id = pi_vclinicid
      order by 1;
 $$;
+
+-- A patient's vendor link with its process date and gap (the Brasavik item list's rule).
+create or replace function pck_api.getexternalidwithgaprs(pi_vpatientid text)
+returns table (external_id text, vendor_id bigint, process_date date, cpap_gap bigint)
+language sql stable as $$
+    select g.external_id, g.vendor_id, g.process_date, g.cpap_gap
+      from patient_cpap_gap g
+     where g.patient_id = pi_vpatientid;
+$$;

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="RevampApi.WebApiApplication" Language="C#" %>
