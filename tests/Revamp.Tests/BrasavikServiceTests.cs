@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
 using AvxApi;
@@ -110,16 +109,12 @@ namespace Revamp.Tests
             Assert.Equal("RevampBrasavikService", installer.ServiceName);
             Assert.StartsWith("Downloads CPAP sessions", installer.Description);
 
-            string strConfig = Path.ChangeExtension(typeof(ProjectInstaller).Assembly.Location, "exe.config");
-            string strOriginal = File.ReadAllText(strConfig);
-            try
+            Support.WithExeConfig(typeof(ProjectInstaller), c => c.Replace("value=\"RevampBrasavikService\"", "value=\"\"").Replace("Downloads CPAP", "Fetches CPAP"), () =>
             {
-                File.WriteAllText(strConfig, strOriginal.Replace("key=\"ServiceName\" value=\"RevampBrasavikService\"", "key=\"ServiceName\" value=\"\"").Replace("Downloads CPAP", "Fetches CPAP"));
                 installer = (ServiceInstaller)new ProjectInstaller().Installers[1];
                 Assert.Equal("RevampBrasavikService", installer.ServiceName);
                 Assert.StartsWith("Fetches CPAP sessions", installer.Description);
-            }
-            finally { File.WriteAllText(strConfig, strOriginal); }
+            });
         }
     }
 }

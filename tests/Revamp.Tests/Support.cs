@@ -148,6 +148,21 @@ namespace Revamp.Tests
             return svc;
         }
 
+        /// <summary>
+        /// Runs the action with the exe's config beside it edited, then puts the config back.
+        /// </summary>
+        public static void WithExeConfig(Type typeInExe, Func<string, string> edit, Action action)
+        {
+            string strConfig = Path.ChangeExtension(typeInExe.Assembly.Location, "exe.config");
+            string strOriginal = File.ReadAllText(strConfig);
+            try
+            {
+                File.WriteAllText(strConfig, edit(strOriginal));
+                action();
+            }
+            finally { File.WriteAllText(strConfig, strOriginal); }
+        }
+
         public static void SetAppSetting(XmlDocument doc, string strKey, string strValue)
         {
             XmlElement add = (XmlElement)doc.SelectSingleNode("/configuration/appSettings/add[@key='" + strKey + "']");

@@ -134,6 +134,9 @@ namespace Revamp.Tests
             ServiceInstaller installer = (ServiceInstaller)new ProjectInstaller().Installers[1];
             Assert.Equal("RevampZentevikService", installer.ServiceName);
             Assert.StartsWith("Downloads Zentevik XML files", installer.Description);
+
+            Support.WithExeConfig(typeof(ProjectInstaller), c => c.Replace("value=\"RevampZentevikService\"", "value=\"\""), () =>
+                Assert.Equal("RevampZentevikService", ((ServiceInstaller)new ProjectInstaller().Installers[1]).ServiceName));
         }
     }
 }
