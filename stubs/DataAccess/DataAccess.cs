@@ -104,9 +104,9 @@ namespace DataAccess
 
     public class CDataParameter
     {
-        public string Name { get; set; }
-        public object Value { get; set; }
-        public bool IsOutput { get; set; }
+        internal string Name { get; set; }
+        internal object Value { get; set; }
+        internal bool IsOutput { get; set; }
         internal NpgsqlDbType DbType { get; set; }
 
         internal object DbValue
