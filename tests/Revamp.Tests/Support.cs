@@ -138,8 +138,8 @@ namespace Revamp.Tests
             conns.InnerXml = string.Join("", ConfigurationManager.ConnectionStrings.Cast<ConnectionStringSettings>()
                 .Where(c => c.Name.StartsWith("DBConnString") || c.Name == "ZentevikDataDir")
                 .Select(c => "<add name=\"" + c.Name + "\" connectionString=\"" + c.ConnectionString + "\" />"));
-            if (doc.SelectSingleNode("/configuration/appSettings/add[@key='APP_TARGET_ENV']") != null)
-                SetAppSetting(doc, "APP_TARGET_ENV", "TEST");
+            XmlElement env = (XmlElement)doc.SelectSingleNode("/configuration/appSettings/add[@key='APP_TARGET_ENV']");
+            env?.SetAttribute("value", "TEST");
             editConfig?.Invoke(doc);
             doc.Save(strConfig);
 
@@ -161,15 +161,6 @@ namespace Revamp.Tests
                 action();
             }
             finally { File.WriteAllText(strConfig, strOriginal); }
-        }
-
-        public static void SetAppSetting(XmlDocument doc, string strKey, string strValue)
-        {
-            XmlElement add = (XmlElement)doc.SelectSingleNode("/configuration/appSettings/add[@key='" + strKey + "']");
-            if (strValue == null)
-                add.ParentNode.RemoveChild(add);
-            else
-                add.SetAttribute("value", strValue);
         }
 
         public class Service : IDisposable
