@@ -94,6 +94,7 @@ namespace WinSCP
 
         /// <summary>
         /// Downloads one remote file to the local path, removing the remote one when asked.
+        /// A failed download leaves no local file.
         /// </summary>
         public TransferOperationResult GetFiles(string strRemotePath, string strLocalPath, bool bRemove, TransferOptions oOptions)
         {
@@ -111,6 +112,7 @@ namespace WinSCP
             }
             catch (Exception)
             {
+                File.Delete(strLocalPath);
                 oResult.IsSuccess = false;
             }
             return oResult;

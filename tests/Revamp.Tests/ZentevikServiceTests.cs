@@ -65,7 +65,10 @@ namespace Revamp.Tests
             string strRemote = SftpFolder("500", null,
                 "Clinic A/export-" + Today + ".xml", Patients("Z-1", "Z-2"),
                 "old-" + DateTime.Today.AddDays(-11).ToString("yyyyMMdd") + ".xml", Patients("Z-9"),
-                "notes-" + Today + ".txt", "not xml");
+                "notes-" + Today + ".txt", "not xml",
+                "locked-" + Today + ".xml", Patients("Z-8"));
+            // The zentevik login can't read this one, so its download fails.
+            Process.Start("chmod", "600 " + strRemote + "/locked-" + Today + ".xml").WaitForExit();
 
             new CServiceTimer().OnTimer(null);
 
@@ -82,6 +85,7 @@ namespace Revamp.Tests
             Support.ClearLog();
             new CServiceTimer().OnTimer(null);
             Assert.Contains("Nothing to process for now.", Support.Log());
+            Assert.Contains("OnTimer Done", Support.Log());
             Assert.Equal(2, Support.Count("select count(*) from zentevik_xfer"));
             Directory.Delete(strRemote, true);
         }
@@ -131,9 +135,12 @@ namespace Revamp.Tests
         [Fact]
         public void Z3_InstallerTakesNameAndDescriptionFromTheExeConfig()
         {
-            ServiceInstaller installer = (ServiceInstaller)new ProjectInstaller().Installers[1];
-            Assert.Equal("RevampZentevikService", installer.ServiceName);
-            Assert.StartsWith("Downloads Zentevik XML files", installer.Description);
+            Support.WithExeConfig(typeof(ProjectInstaller), c => c.Replace("value=\"RevampZentevikService\"", "value=\"ZentevikQA\"").Replace("Downloads Zentevik", "Fetches Zentevik"), () =>
+            {
+                ServiceInstaller installer = (ServiceInstaller)new ProjectInstaller().Installers[1];
+                Assert.Equal("ZentevikQA", installer.ServiceName);
+                Assert.StartsWith("Fetches Zentevik XML files", installer.Description);
+            });
 
             Support.WithExeConfig(typeof(ProjectInstaller), c => c.Replace("value=\"RevampZentevikService\"", "value=\"\""), () =>
                 Assert.Equal("RevampZentevikService", ((ServiceInstaller)new ProjectInstaller().Installers[1]).ServiceName));
