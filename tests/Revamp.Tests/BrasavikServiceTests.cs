@@ -105,16 +105,15 @@ namespace Revamp.Tests
         [Fact]
         public void B3_InstallerTakesNameAndDescriptionFromTheExeConfig()
         {
-            ServiceInstaller installer = (ServiceInstaller)new ProjectInstaller().Installers[1];
-            Assert.Equal("RevampBrasavikService", installer.ServiceName);
-            Assert.StartsWith("Downloads CPAP sessions", installer.Description);
-
-            Support.WithExeConfig(typeof(ProjectInstaller), c => c.Replace("value=\"RevampBrasavikService\"", "value=\"\"").Replace("Downloads CPAP", "Fetches CPAP"), () =>
+            Support.WithExeConfig(typeof(ProjectInstaller), c => c.Replace("value=\"RevampBrasavikService\"", "value=\"BrasavikQA\"").Replace("Downloads CPAP", "Fetches CPAP"), () =>
             {
-                installer = (ServiceInstaller)new ProjectInstaller().Installers[1];
-                Assert.Equal("RevampBrasavikService", installer.ServiceName);
+                ServiceInstaller installer = (ServiceInstaller)new ProjectInstaller().Installers[1];
+                Assert.Equal("BrasavikQA", installer.ServiceName);
                 Assert.StartsWith("Fetches CPAP sessions", installer.Description);
             });
+
+            Support.WithExeConfig(typeof(ProjectInstaller), c => c.Replace("value=\"RevampBrasavikService\"", "value=\"\""), () =>
+                Assert.Equal("RevampBrasavikService", ((ServiceInstaller)new ProjectInstaller().Installers[1]).ServiceName));
         }
     }
 }

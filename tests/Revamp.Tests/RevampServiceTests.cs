@@ -40,7 +40,8 @@ namespace Revamp.Tests
             Support.ClearLog();
             new RevampService.CServiceTimer().OnTimer(null);
             string strLog = Support.Log();
-            Assert.True(strLog.IndexOf("OnTimer Start") < strLog.IndexOf("OnTimer Done"));
+            int nStart = strLog.IndexOf("OnTimer Start");
+            Assert.True(nStart >= 0 && nStart < strLog.IndexOf("OnTimer Done"));
             Assert.DoesNotContain("error", strLog);
         }
     }
