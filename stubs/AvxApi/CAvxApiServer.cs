@@ -1,4 +1,4 @@
-// Stand-in for the Brasavik vendor's REST API (AirView-style): a small HttpListener server that
+// Stand-in for the Brasavik vendor's REST API: a small HttpListener server that
 // answers the three calls Revamp makes, from a JSON data file of patients and their sessions:
 //   healthCheck/status/
 //   v1/patients/{ecn}/data/sessions?noOfDays=&endDate=   (Basic credentials checked)
