@@ -91,7 +91,7 @@ namespace Revamp.Tests
 
                 long lXferID = (long)Support.Sql("select xferid from pck_xfer.importzentevikpatientrs('f.xml', 'Z-7', 'Ann', 'Lee', 'M', 'CLINIC-9')");
                 Support.Sql("select pck_xfer.importzentevikprescription(pi_vfilename => 'f.xml', pi_vexternalid => 'Z-7', pi_nxferid => @p0, pi_dtdeviceissueddate => now(), " +
-                    "pi_vmodel => 'DreamStation', pi_vserial => 'SN-7', pi_vtherapymode => 'CPAP', pi_vusemodem => '', pi_vhumidifer => '', pi_vmincpappressure => '', pi_vmaxcpappressure => '')", lXferID);
+                    "pi_vmodel => 'ZV-300', pi_vserial => 'SN-7', pi_vtherapymode => 'CPAP', pi_vusemodem => '', pi_vhumidifer => '', pi_vmincpappressure => '', pi_vmaxcpappressure => '')", lXferID);
                 search = Call("api/patients/search/1", "[\"SN-7\", \"CLINIC-9\"]");
                 Assert.Equal("Z-7", (string)search["searchResult"][0]["externalPatientID"]);
                 Assert.Equal("Ann M Lee", (string)search["searchResult"][0]["patientData"]);

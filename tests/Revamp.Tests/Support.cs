@@ -107,7 +107,7 @@ namespace Revamp.Tests
         {
             string strDate = DateTime.Today.AddDays(-nDaysAgo).ToString("yyyy-MM-dd");
             return JObject.Parse("{'sessionDate':'" + strDate + "','receiptTime':'" + strDate + "T09:00:00Z'," +
-                "'deviceID':{'mode':'CPAP','device':{'serialNo':'S-1','deviceType':'37043','deviceTypeDesc':'AirSense'}}," +
+                "'deviceID':{'mode':'CPAP','device':{'serialNo':'S-1','deviceType':'37043','deviceTypeDesc':'AutoCPAP 10'}}," +
                 "'usage':{'duration':'" + strDuration + "','maskOn':['" + strDate + "T22:00:00']," +
                 "'maskOff':" + new JArray(Enumerable.Repeat(strDate + "T23:00:00", nMaskOff)) + "}," +
                 "'clinicalMetrics':{'leak':{'95':'12.5','50':'4','max':'30'}},'respEvents':{'AHI':'2.5'}}");

@@ -44,7 +44,7 @@ namespace Revamp.Tests
                 "<Profile><Attributes><Attribute Name=\"Setup Date\" Type=\"Date\">2026-11-01</Attribute>" +
                 "<Attribute Name=\"Start of Day\" Type=\"Time\">12:00:00-08:00</Attribute></Attributes></Profile>" +
                 "<Prescriptions><Prescription><Device Issued=\"2026-11-01T10:00:00.0000000-08:00\"><Settings>" +
-                "<Setting Name=\"Model\">DreamStation</Setting><Setting Name=\"Serial\">SN-" + id + "</Setting>" +
+                "<Setting Name=\"Model\">ZV-300</Setting><Setting Name=\"Serial\">SN-" + id + "</Setting>" +
                 "<Setting Name=\"Therapy Mode\">CPAP</Setting><Setting Name=\"Maximum CPAP Pressure\">12</Setting></Settings></Device></Prescription></Prescriptions>" +
                 "<Days>" + Day("2026-12-01") + Day("2026-12-02") + "</Days>" +
                 "<Sessions><Session><Settings><Setting Name=\"Device Therapy Mode\">CPAP</Setting></Settings><Events>" +
@@ -76,7 +76,7 @@ namespace Revamp.Tests
             Assert.Equal(1, Support.Count("select count(*) from data_file"));
             Assert.Equal(2, Support.Count("select count(*) from zentevik_xfer where facility_id = 'CLINIC-9' and first_name = 'Ann'"));
             Assert.Equal(2, Support.Count("select count(*) from zentevik_profile where start_of_day = '12:00:00-08:00'"));
-            Assert.Equal(1, Support.Count("select count(*) from zentevik_prescription where serial = 'SN-Z-2' and model = 'DreamStation' and max_cpap_pressure = '12'"));
+            Assert.Equal(1, Support.Count("select count(*) from zentevik_prescription where serial = 'SN-Z-2' and model = 'ZV-300' and max_cpap_pressure = '12'"));
             Assert.Equal(4, Support.Count("select count(*) from zentevik_day where time_zone = '-08:00' and totalblowertime = '420' and leak_90pct = '21'"));
             Assert.Equal(4, Support.Count("select count(*) from zentevik_session where device_therapy_mode = 'CPAP'"));
             Assert.Empty(Directory.GetFiles("/tmp/revamp-tests-zentevik/"));
