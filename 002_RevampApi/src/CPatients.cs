@@ -53,10 +53,14 @@ namespace RevampApi
                 return new PatientLookupResponse(0, lStatusCode, strStatusComment);
             }
 
-            // CreateService returns null for a vendor ID that matches no configured code, so the
-            // call below would then throw NullReferenceException.
+            // CreateService returns null for a vendor ID that matches no configured code, which is
+            // reported as an error (status 1).
             cVendorServiceFactory = new CVendorServiceFactory();
             cVendorService = cVendorServiceFactory.CreateService(strVendorID);
+            if (cVendorService == null)
+            {
+                return new PatientLookupResponse(0, 1, "Vendor ID not found");
+            }
 
             return cVendorService.LookupPatient(strPatientID, strExternalID, dtProcessDate, strGap);
             
@@ -154,6 +158,10 @@ namespace RevampApi
             CVendorService cVendorService = null;
             cVendorServiceFactory = new CVendorServiceFactory();
             cVendorService = cVendorServiceFactory.CreateService(strVendorID);
+            if (cVendorService == null)
+            {
+                return new PatientIDSearchResponse() { statusCode = 1, statusComment = "Vendor ID not found" };
+            }
             return cVendorService.SearchPatientID(lstSearchKeys);
         }
     }

@@ -48,6 +48,10 @@ namespace Revamp.Tests
             Assert.NotEmpty((string)status["statusComment"]);
 
             Assert.Equal("true", (string)Call("api/service/1")["active"]);
+
+            status = Call("api/service/9");
+            Assert.Equal("false", (string)status["active"]);
+            Assert.Equal("Vendor ID not found", (string)status["statusComment"]);
         }
 
         [Fact]
@@ -56,7 +60,7 @@ namespace Revamp.Tests
             CAvxApiServer avx = StartAvx();
             try
             {
-                Support.Sql("insert into patient_vendor values ('P-1', 2, 'E-1', current_date - 3), ('P-2', 2, 'E-2', current_date)");
+                Support.Sql("insert into patient_vendor values ('P-1', 2, 'E-1', current_date - 3), ('P-2', 2, 'E-2', current_date), ('P-3', 9, 'E-3', current_date - 3)");
 
                 JObject lookup = Call("api/patients/P-1");
                 Assert.Equal(0, (long)lookup["statusCode"]);
@@ -71,6 +75,10 @@ namespace Revamp.Tests
                 lookup = Call("api/patients/P-2");
                 Assert.Equal(0, (long)lookup["statusCode"]);
                 Assert.Equal("No CPAP gap found", (string)lookup["statusComment"]);
+
+                lookup = Call("api/patients/P-3");
+                Assert.Equal(1, (long)lookup["statusCode"]);
+                Assert.Equal("Vendor ID not found", (string)lookup["statusComment"]);
             }
             finally { avx.Stop(); }
         }
@@ -88,6 +96,7 @@ namespace Revamp.Tests
                 search = Call("api/patients/search/2", "[\"S-1\"]");
                 Assert.Equal(1, (long)search["statusCode"]);
                 Assert.Equal("Wrong number of arguments", (string)search["statusComment"]);
+                Assert.Equal("Vendor ID not found", (string)Call("api/patients/search/9", "[\"S-1\", \"1960-01-01\"]")["statusComment"]);
 
                 long lXferID = (long)Support.Sql("select xferid from pck_xfer.importzentevikpatientrs('f.xml', 'Z-7', 'Ann', 'Lee', 'M', 'CLINIC-9')");
                 Support.Sql("select pck_xfer.importzentevikprescription(pi_vfilename => 'f.xml', pi_vexternalid => 'Z-7', pi_nxferid => @p0, pi_dtdeviceissueddate => now(), " +

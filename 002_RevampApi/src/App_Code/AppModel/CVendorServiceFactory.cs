@@ -36,7 +36,7 @@ namespace RevampApi.App_Code.AppModel
                 cVendorService = new CBrasavikAVXService();
             }
 
-            // This is null when nothing matches, and callers don't check it.
+            // This is null when nothing matches; callers report that as an error.
             return cVendorService;
         }
     }

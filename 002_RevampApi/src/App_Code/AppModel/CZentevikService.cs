@@ -98,9 +98,10 @@ namespace RevampApi.App_Code.AppModel
                     {
                         foreach (DataRow row in table.Rows)
                         {
-                            // The external ID and patient data carry over between rows. A row with
-                            // a null column reuses the previous row's value instead of leaving it
-                            // empty.
+                            // Each row starts empty, so a null column stays empty instead of
+                            // taking the previous row's value.
+                            strExternalPatientId = string.Empty;
+                            strPatientData = string.Empty;
                             if (!row.IsNull("EXTERNAL_ID"))
                             {
                                 strExternalPatientId = row["EXTERNAL_ID"].ToString();
