@@ -83,9 +83,9 @@ namespace RevampZentevikService
                                         break;
 
                                     case "ZENTEVIK_SFTP_PORT":
-                                        // A non-numeric value, or one outside the Int16 range,
-                                        // throws here and is not caught by this method.
-                                        nPort = Convert.ToInt16(strValue);
+                                        // A non-numeric value leaves the port at 0, which the
+                                        // check below reports as a missing setting.
+                                        int.TryParse(strValue, out nPort);
                                         break;
 
                                     case "ZENTEVIK_SFTP_DATADIR":
@@ -116,8 +116,9 @@ namespace RevampZentevikService
                             {
                                 // The local directory is read from connectionStrings, not
                                 // appSettings. It is joined to file names without a separator, so
-                                // it must end with a path separator.
-                                m_strLocalDataDir = ConfigurationManager.ConnectionStrings["ZentevikDataDir"].ConnectionString;
+                                // it must end with a path separator. A missing entry is a
+                                // configuration error.
+                                m_strLocalDataDir = ConfigurationManager.ConnectionStrings["ZentevikDataDir"]?.ConnectionString ?? throw new ConfigurationErrorsException("ZentevikDataDir");
                                 bFound = true;
                             }
                             catch (ConfigurationErrorsException ex)
@@ -135,15 +136,14 @@ namespace RevampZentevikService
                             {
                                 try
                                 {
-                                    // Other exception types from directory creation, such as
-                                    // UnauthorizedAccessException, are not caught here and
-                                    // propagate.
+                                    // Any failure to create it, such as
+                                    // UnauthorizedAccessException, is reported below.
                                     if (!System.IO.Directory.Exists(m_strLocalDataDir))
                                     {
                                         System.IO.Directory.CreateDirectory(m_strLocalDataDir);
                                     }
                                 }
-                                catch(IOException ex)
+                                catch(Exception ex)
                                 {
                                     if(ex != null)
                                     {
@@ -205,7 +205,7 @@ namespace RevampZentevikService
                 string strDBConnString = "DBConnString" + "_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
                 // The connection string name depends on the environment: for example,
                 // APP_TARGET_ENV=PROD selects "DBConnString_PROD".
-                dbconn = ConfigurationManager.ConnectionStrings[strDBConnString].ConnectionString;
+                dbconn = ConfigurationManager.ConnectionStrings[strDBConnString]?.ConnectionString ?? throw new ConfigurationErrorsException(strDBConnString);
                 audit = ConfigurationManager.AppSettings["AUDIT"] == "1" ? true : false;
             }
             catch (ConfigurationErrorsException exc)

@@ -43,9 +43,9 @@ namespace RevampZentevikService
             xr.Close();
 
             // Scans only the copied appSettings markup; keys other than ServiceName and
-            // ServiceDescription are ignored.
+            // ServiceDescription are ignored. Without appSettings there is nothing to scan.
             xr = XmlReader.Create(new System.IO.StringReader(strAppSettings), xrs);
-            while (!xr.EOF)
+            while (strAppSettings.Length > 0 && !xr.EOF)
             {
                 if (xr.NodeType == XmlNodeType.Element)
                 {

@@ -40,49 +40,56 @@ namespace RevampZentevikService
             Evt.LogEvent(CLogEvent.EventMessage.nTIMER_START, EventLogEntryType.Information);
 
 
-            // Scan directory for new files to verify if there are new files to process
-            // pending
-            CSFTP cftp = new CSFTP();
-
-            // Returns true only when at least one download succeeded, and sets the number of files
-            // transferred.
-            bFoundFiles = cftp.GetFiles(ref Evt, ref nFilesToProcess);
-
-            if (bFoundFiles)
+            try
             {
-                // Kept as a guard, although a true result from GetFiles always comes with a
-                // nonzero count.
-                if (nFilesToProcess == 0)
+                // Scan directory for new files to verify if there are new files to process
+                // pending
+                CSFTP cftp = new CSFTP();
+
+                // Returns true only when at least one download succeeded, and sets the number of files
+                // transferred.
+                bFoundFiles = cftp.GetFiles(ref Evt, ref nFilesToProcess);
+
+                if (bFoundFiles)
                 {
-                    Evt.LogEvent(CLogEvent.EventMessage.nNO_AVAILABLE_FILES, EventLogEntryType.Information);
+                    // Kept as a guard, although a true result from GetFiles always comes with a
+                    // nonzero count.
+                    if (nFilesToProcess == 0)
+                    {
+                        Evt.LogEvent(CLogEvent.EventMessage.nNO_AVAILABLE_FILES, EventLogEntryType.Information);
+                    }
+                    else
+                    {
+                        Evt.EventMessages[0] = string.Format("Found {0} file(s) to process.", nFilesToProcess);
+                        Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
+
+                        // Load Zentevik xml files to RevampZentevik tables
+                        CZentevikXfer xfer = new CZentevikXfer();
+                        // The import runs before the pending search, so the search can see devices
+                        // loaded in this cycle.
+                        xfer.ImportZentevikData();
+
+
+                        // Search Zentevik devices pending to search and publish
+                        CZentevikDevices dev = new CZentevikDevices();
+                        dev.ReSearchPending();
+                    }
+
                 }
                 else
                 {
-                    Evt.EventMessages[0] = string.Format("Found {0} file(s) to process.", nFilesToProcess);
-                    Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
-
-                    // Load Zentevik xml files to RevampZentevik tables
-                    CZentevikXfer xfer = new CZentevikXfer();
-                    // The import runs before the pending search, so the search can see devices
-                    // loaded in this cycle.
-                    xfer.ImportZentevikData();
-
-
-                    // Search Zentevik devices pending to search and publish
-                    CZentevikDevices dev = new CZentevikDevices();
-                    dev.ReSearchPending();
+                    Evt.LogEvent(CLogEvent.EventMessage.nNO_AVAILABLE_FILES, EventLogEntryType.Information);
                 }
-
             }
-            else
+            catch (Exception ex)
             {
-                Evt.LogEvent(CLogEvent.EventMessage.nNO_AVAILABLE_FILES, EventLogEntryType.Information);
+                Evt.LogEvent(ex.Message, EventLogEntryType.Error);
             }
-
-
-            // If anything above throws, the flag is never cleared and every later tick returns at
-            // once.
-            Processing = false;
+            finally
+            {
+                // Cleared whatever happened above, so the next tick runs.
+                Processing = false;
+            }
             Evt.LogEvent(CLogEvent.EventMessage.nTIMER_DONE, EventLogEntryType.Information);
         }
 

@@ -34,7 +34,7 @@ namespace RevampZentevikService
             // The connection string name depends on the environment, so APP_TARGET_ENV "PROD"
             // selects "DBConnString_PROD".
             string strCnxName = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
-            strConnString = ConfigurationManager.ConnectionStrings[strCnxName].ConnectionString;
+            strConnString = ConfigurationManager.ConnectionStrings[strCnxName]?.ConnectionString ?? throw new ConfigurationErrorsException(strCnxName);
             bAudit = (ConfigurationManager.AppSettings["AUDIT"] == "1");
          }
          catch (ConfigurationErrorsException ex)
@@ -45,8 +45,6 @@ namespace RevampZentevikService
             }
 
             objLog.LogEvent(CLogEvent.EventMessage.nERROR_THREAD_CONFIG_FILE, EventLogEntryType.Error);
-            // A missing connection string raises NullReferenceException, not this exception, so it
-            // is not caught here.
             return false;
          }
 

@@ -57,7 +57,7 @@ namespace RevampZentevikService
          try
          {
             string strCnxName = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
-            strConnString = ConfigurationManager.ConnectionStrings[strCnxName].ConnectionString;
+            strConnString = ConfigurationManager.ConnectionStrings[strCnxName]?.ConnectionString ?? throw new ConfigurationErrorsException(strCnxName);
             bAudit = (ConfigurationManager.AppSettings["AUDIT"] == "1");
          }
          catch (ConfigurationErrorsException ex)
@@ -88,8 +88,8 @@ namespace RevampZentevikService
 
          string[] lstFileNames = null; 
 
-         // A missing directory throws here uncaught; LoadSystemSettings may return true with an
-         // empty path when ZentevikDataDir is absent, because that failure is not caught.
+         // A missing directory throws here uncaught; LoadSystemSettings returns false when
+         // ZentevikDataDir is absent.
          lstFileNames = Directory.GetFiles(m_strLocalDataDir);
 
          int nTotalPatientsProcessed = 0;
@@ -118,64 +118,76 @@ namespace RevampZentevikService
 
                XmlReader xReader = XmlReader.Create(objFileInfo.FullName, oSettings);
 
-               while (!xReader.EOF)
+               // A file that isn't well-formed is logged; the patients read before the fault are
+               // still imported, and the file is recorded and deleted like any other.
+               try
                {
-                  if (xReader.NodeType == XmlNodeType.Element && xReader.Name.ToLower() == "patient")
+                  while (!xReader.EOF)
                   {
-                     // The full list is queued only when the next patient arrives, so a list never
-                     // exceeds m_nPatientGroup; with 30 and 65 patients there are two threads of
-                     // 30, and the last 5 go in the flush after the loop.
-                     if (oTransferList.Count >= m_nPatientGroup)
+                     if (xReader.NodeType == XmlNodeType.Element && xReader.Name.ToLower() == "patient")
                      {
-                        // Each event is added just before queueing, so its index matches
-                        // nThreadsUsed at that moment.
-                        lst_oManResetEvents.Add(new ManualResetEvent(false));
-                        oTransferList.QueueTransfer(lst_oManResetEvents[nThreadsUsed]);
-                        oTransferList = new CZentevikXferList();
-                        nThreadsUsed++;
-                     }
-
-                     CZentevikXferItem oXferItem = new CZentevikXferItem();
-                     oXferItem.PatID = xReader.GetAttribute("ID");
-                     oXferItem.PatIsActive = xReader.GetAttribute("IsActive");
-                     oXferItem.PatFacilityID = xReader.GetAttribute("FacilityID");
-                     oXferItem.PatFirstName = xReader.GetAttribute("FirstName");
-                     oXferItem.PatLastName = xReader.GetAttribute("LastName");
-                     oXferItem.PatMiddleName = xReader.GetAttribute("MiddleName");
-                     oXferItem.FileName = objFileInfo.Name;
-
-                     // ReadInnerXml moves to the next node, so the outer loop must not call Read
-                     // again; the patient's children are wrapped in a new root for their own
-                     // parse.
-                     string strInnerXml = "<patient>" + xReader.ReadInnerXml() + "</patient>";
-                     XmlReader xReaderDoc = XmlReader.Create(new StringReader(strInnerXml), oSettings);
-
-                     // Parse each xReaderDoc
-                     while (!xReaderDoc.EOF)
-                     {
-                        if (xReaderDoc.NodeType == XmlNodeType.Element)
+                        // The full list is queued only when the next patient arrives, so a list never
+                        // exceeds m_nPatientGroup; with 30 and 65 patients there are two threads of
+                        // 30, and the last 5 go in the flush after the loop.
+                        if (oTransferList.Count >= m_nPatientGroup)
                         {
-                           // Not joined to the chain below, so after a profile the reader's next
-                           // node is still checked as prescriptions; the other branches each
-                           // advance the reader by one step.
-                           if (xReaderDoc.Name.ToLower() == "profile") { oXferItem.ProfileXML = xReaderDoc.ReadOuterXml(); }
-                           if (xReaderDoc.Name.ToLower() == "prescriptions") { oXferItem.PrescriptionsXML = xReaderDoc.ReadOuterXml(); }
-                           else if (xReaderDoc.Name.ToLower() == "days") { oXferItem.DaysXML = xReaderDoc.ReadOuterXml(); }
-                           else if (xReaderDoc.Name.ToLower() == "sessions") { oXferItem.SessionsXML = xReaderDoc.ReadOuterXml(); }
+                           // Each event is added just before queueing, so its index matches
+                           // nThreadsUsed at that moment.
+                           lst_oManResetEvents.Add(new ManualResetEvent(false));
+                           oTransferList.QueueTransfer(lst_oManResetEvents[nThreadsUsed]);
+                           oTransferList = new CZentevikXferList();
+                           nThreadsUsed++;
+                        }
+
+                        CZentevikXferItem oXferItem = new CZentevikXferItem();
+                        oXferItem.PatID = xReader.GetAttribute("ID");
+                        oXferItem.PatIsActive = xReader.GetAttribute("IsActive");
+                        oXferItem.PatFacilityID = xReader.GetAttribute("FacilityID");
+                        oXferItem.PatFirstName = xReader.GetAttribute("FirstName");
+                        oXferItem.PatLastName = xReader.GetAttribute("LastName");
+                        oXferItem.PatMiddleName = xReader.GetAttribute("MiddleName");
+                        oXferItem.FileName = objFileInfo.Name;
+
+                        // ReadInnerXml moves to the next node, so the outer loop must not call Read
+                        // again; the patient's children are wrapped in a new root for their own
+                        // parse.
+                        string strInnerXml = "<patient>" + xReader.ReadInnerXml() + "</patient>";
+                        XmlReader xReaderDoc = XmlReader.Create(new StringReader(strInnerXml), oSettings);
+
+                        // Parse each xReaderDoc
+                        while (!xReaderDoc.EOF)
+                        {
+                           if (xReaderDoc.NodeType == XmlNodeType.Element)
+                           {
+                              // Not joined to the chain below, so after a profile the reader's next
+                              // node is still checked as prescriptions; the other branches each
+                              // advance the reader by one step.
+                              if (xReaderDoc.Name.ToLower() == "profile") { oXferItem.ProfileXML = xReaderDoc.ReadOuterXml(); }
+                              if (xReaderDoc.Name.ToLower() == "prescriptions") { oXferItem.PrescriptionsXML = xReaderDoc.ReadOuterXml(); }
+                              else if (xReaderDoc.Name.ToLower() == "days") { oXferItem.DaysXML = xReaderDoc.ReadOuterXml(); }
+                              else if (xReaderDoc.Name.ToLower() == "sessions") { oXferItem.SessionsXML = xReaderDoc.ReadOuterXml(); }
+                              else { xReaderDoc.Read(); }
+                           }
                            else { xReaderDoc.Read(); }
                         }
-                        else { xReaderDoc.Read(); }
+
+                        xReaderDoc.Close();
+
+                        oTransferList.Add(oXferItem);
+                        nTotalPatientsProcessed++;
+                        tempnPatientCount++;
                      }
-
-                     xReaderDoc.Close();
-
-                     oTransferList.Add(oXferItem);
-                     nTotalPatientsProcessed++;
-                     tempnPatientCount++;
+                     else { xReader.Read(); }
                   }
-                  else { xReader.Read(); }
                }
-               xReader.Close();
+               catch (XmlException ex)
+               {
+                  objLog.LogEvent(objFileInfo.Name + ": " + ex.Message, EventLogEntryType.Error);
+               }
+               finally
+               {
+                  xReader.Close();
+               }
 
                // process the last set...
                if (oTransferList != null)
@@ -214,9 +226,13 @@ namespace RevampZentevikService
          {
             try
             {
-               // WaitAll accepts at most 64 handles, so more than 64 batches throws; a larger
-               // group size means fewer batches.
-               WaitHandle.WaitAll(lst_oManResetEvents.ToArray());
+               // Each batch is waited for in turn, as WaitAll takes at most 64 handles, and its
+               // handle is released once it has been set.
+               foreach (ManualResetEvent oManResetEvent in lst_oManResetEvents)
+               {
+                  oManResetEvent.WaitOne();
+                  oManResetEvent.Close();
+               }
             }
             catch (Exception ex)
             {
@@ -290,12 +306,12 @@ namespace RevampZentevikService
 
                      try
                      {
-                        // A missing key throws NullReferenceException and a non-number throws
-                        // FormatException, and neither is caught.
+                        // A missing key (NullReferenceException) or a non-number
+                        // (FormatException) falls back to the default below.
                         m_nPatientGroup = Convert.ToInt32(ConfigurationManager.AppSettings["ListCapacity"].ToString());
                         strLogMsg = strLogMsg + Environment.NewLine + "[CONFIG] nListCapacity " + Convert.ToString(m_nPatientGroup);
                      }
-                     catch(ConfigurationErrorsException ex)
+                     catch(Exception ex)
                      {
                         if (ex != null)
                         {
@@ -313,7 +329,7 @@ namespace RevampZentevikService
                   // Get Data Dir. Not part of the DB configs. Local directory where zentevik files are downloaded.
                   try
                   {
-                     m_strLocalDataDir = ConfigurationManager.ConnectionStrings["ZentevikDataDir"].ConnectionString;
+                     m_strLocalDataDir = ConfigurationManager.ConnectionStrings["ZentevikDataDir"]?.ConnectionString ?? throw new ConfigurationErrorsException("ZentevikDataDir");
                   }
                   catch (ConfigurationErrorsException ex)
                   {

@@ -293,8 +293,8 @@ namespace RevampZentevikService
 
         /// <summary>
         /// For each &lt;prescription&gt;, every &lt;device&gt; child becomes one
-        /// ImportZentevikPrescription call carrying its settings. Always returns true, including
-        /// when there is no XML.
+        /// ImportZentevikPrescription call carrying its settings. Returns false when a call fails,
+        /// and true otherwise, including when there is no XML.
         /// </summary>
         private bool SavePrescription(ref CDataConnection conn, long lXferID)
         {
@@ -405,9 +405,13 @@ namespace RevampZentevikService
                                     pParameters.AddInputParameter("pi_vMaxCPAPPressure", strMaxCPAPPres);
                                     long lErrorCode = 0;
                                     string strErrorMessage = "";
-                                    // The error code is returned but not checked, so a failed
-                                    // prescription is not logged.
                                     conn.ExecuteOracleSP("PCK_XFER.ImportZentevikPrescription", pParameters, out lErrorCode, out strErrorMessage);
+                                    if (lErrorCode != 0)
+                                    {
+                                        bRetVal = false;
+                                        CLogEvent oLogEvent = new CLogEvent();
+                                        oLogEvent.LogEvent(strErrorMessage, System.Diagnostics.EventLogEntryType.Warning);
+                                    }
                                 }
                                 else
                                 {
@@ -486,11 +490,11 @@ namespace RevampZentevikService
 
                         // find the therapy mode of the device that belong to this session
                         string strTherapyMode = "";
-                        // If the session had no <settings>, this parses an empty string; XmlReader
-                        // on empty input throws for a missing root element.
+                        // A session without <settings> keeps an empty therapy mode; an empty
+                        // string is not read, as XmlReader throws on input with no root element.
                         using (XmlReader pSettingsDTL = System.Xml.XmlReader.Create(new StringReader(strSettingsXML), eReaderSettings))
                         {
-                            while (!pSettingsDTL.EOF)
+                            while (strSettingsXML.Length > 0 && !pSettingsDTL.EOF)
                             {
                                 if (( pSettingsDTL.NodeType == System.Xml.XmlNodeType.Element ) &&
                                     ( pSettingsDTL.Name.ToLower() == "setting" ))
@@ -513,8 +517,9 @@ namespace RevampZentevikService
                         using (XmlReader pEvtDTL = System.Xml.XmlReader.Create(new StringReader(strEventsXML), eReaderSettings))
                         {
                             // This loop uses Read() as its driver and never calls ReadOuterXml, so
-                            // every node is visited in order and no extra Read is needed.
-                            while (pEvtDTL.Read( ))
+                            // every node is visited in order and no extra Read is needed. A session
+                            // without <events> has none to read.
+                            while (strEventsXML.Length > 0 && pEvtDTL.Read( ))
                             {
                                 if ((pEvtDTL.NodeType == System.Xml.XmlNodeType.Element) && (pEvtDTL.Name.ToLower() == "event"))
                                 {
@@ -538,9 +543,12 @@ namespace RevampZentevikService
                                     pParameters.AddInputParameter("pi_dtEventEnd", dtEnd);
                                     long lErrorCode = 0;
                                     string strErrorMessage = "";
-                                    // The error code is not checked, so a failed event insert is
-                                    // not logged.
                                     conn.ExecuteOracleSP("PCK_XFER.ImportZentevikSession", pParameters, out lErrorCode, out strErrorMessage);
+                                    if (lErrorCode != 0)
+                                    {
+                                        CLogEvent oLogEvent = new CLogEvent();
+                                        oLogEvent.LogEvent(strErrorMessage, System.Diagnostics.EventLogEntryType.Warning);
+                                    }
                                 }
                             }
                             pEvtDTL.Close();
@@ -796,7 +804,7 @@ namespace RevampZentevikService
 
         /// <summary>
         /// Calls XferZentevikCPAP for a newly created patient so the database can build the
-        /// prescription from the data imported above. The error code is not checked.
+        /// prescription from the data imported above. A failure is logged.
         /// </summary>
         private void SignalXfer(ref CDataConnection conn, long lXferID, string strPatientID)
         {
@@ -808,6 +816,11 @@ namespace RevampZentevikService
             oParamList.AddInputParameter("pi_nXferID", lXferID);
             oParamList.AddInputParameter("pi_vPatientID", strPatientID);
             conn.ExecuteOracleSP("PCK_XFER.XferZentevikCPAP", oParamList, out lErrorCode, out strErrorMessage);
+            if (lErrorCode != 0)
+            {
+                CLogEvent oLogEvent = new CLogEvent();
+                oLogEvent.LogEvent(strErrorMessage, System.Diagnostics.EventLogEntryType.Warning);
+            }
         }
     }
 }

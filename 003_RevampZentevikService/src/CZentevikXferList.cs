@@ -78,15 +78,22 @@ namespace RevampZentevikService
                 return;
             }
 
-            // An exception thrown by one item escapes DoWork before the connection is closed and
-            // the handle is set.
+            // An exception thrown by one item is logged and the next item goes on, so the
+            // connection is always closed and the handle set.
             for (int lIdx = 0; lIdx < this.Count; lIdx++)
             {
                 CZentevikXferItem pItem = (CZentevikXferItem)this[lIdx];
                 if (pItem != null)
                 {
-                    // get patient transfer data XML and insert into database using stored procedure
-                    pItem.Save(ref oConn);
+                    try
+                    {
+                        // get patient transfer data XML and insert into database using stored procedure
+                        pItem.Save(ref oConn);
+                    }
+                    catch (Exception pError)
+                    {
+                        oLogEvent.LogEvent(pItem.PatID + ": " + pError.Message, System.Diagnostics.EventLogEntryType.Error);
+                    }
                 }
             }
 

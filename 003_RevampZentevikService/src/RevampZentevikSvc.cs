@@ -62,11 +62,12 @@ namespace RevampZentevikService
             }
             catch (Exception e)
             {
-                // A failure to encrypt or save stops startup and no timer is created.
+                // A failure to encrypt or save fails the start, so the service isn't left running
+                // without a timer.
                 if (e != null)
                 {
                     Evt.LogEvent(CLogEvent.EventMessage.nERROR_CONFIG_FILE, EventLogEntryType.Error);
-                    return;
+                    throw;
                 }
             }
 
@@ -74,9 +75,9 @@ namespace RevampZentevikService
             {
                 // Database connection string 
                 string strDBConnString = "DBConnString" + "_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
-                // An environment value with no matching connection string gives null here, and
-                // ToString then throws NullReferenceException, which this catch does not handle.
-                dbconn = ConfigurationManager.ConnectionStrings[strDBConnString].ToString();
+                // An environment value with no matching connection string is a configuration
+                // error, which fails the start.
+                dbconn = ConfigurationManager.ConnectionStrings[strDBConnString]?.ToString() ?? throw new ConfigurationErrorsException(strDBConnString);
                 audit = ConfigurationManager.AppSettings["AUDIT"] == "1" ? true : false;
             }
             catch (ConfigurationErrorsException exc)
@@ -84,15 +85,15 @@ namespace RevampZentevikService
                 if (exc != null)
                 {
                     Evt.LogEvent(CLogEvent.EventMessage.nERROR_CONFIG_FILE, EventLogEntryType.Error);
-                    return;
+                    throw;
                 }
             }
 
             CDataConnection DBConn = new CDataConnection();
             bool bConnected = DBConn.Connect(dbconn, 1, false);
 
-            // If the database is unreachable, no timer is created, so the service keeps running
-            // but never processes files.
+            // If the database is unreachable, the intervals come from the config file and the timer
+            // still starts, so each tick tries the database again.
             if (bConnected == false)
             {
                 Evt.EventMessages[0] = DBConn.Status;
@@ -102,63 +103,66 @@ namespace RevampZentevikService
             else
             {
                 Evt.LogEvent(CLogEvent.EventMessage.nSUCCESS_CONN_DB, EventLogEntryType.Information);
-                bool bIntervals = LoadSystemSettings(ref DBConn, ref nTimerStartInterval, ref nTimerThreadPoolInterval);
-                if (bIntervals)
+            }
+
+            bool bIntervals = bConnected && LoadSystemSettings(ref DBConn, ref nTimerStartInterval, ref nTimerThreadPoolInterval);
+            if (bIntervals)
+            {
+                Evt.EventMessages[0] = "[DB] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
+                Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
+            }
+            else
+            {
+                Evt.LogEvent(CLogEvent.EventMessage.nSWITCH_TO_CONFIG, EventLogEntryType.Warning);
+
+                // A missing key (NullReferenceException) or a non-number (FormatException)
+                // falls back to the defaults below.
+                try
                 {
-                    Evt.EventMessages[0] = "[DB] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
+                    // service initialization (in seconds)
+                    nTimerStartInterval = 1000 * Convert.ToInt32(ConfigurationManager.AppSettings["timerStartInterval"].ToString());
+                    // Config values are in seconds: for example, 300 becomes 300000 ms, which
+                    // is five minutes.
+                    nTimerThreadPoolInterval = 1000 * Convert.ToInt32(ConfigurationManager.AppSettings["timerThreadPoolInterval"].ToString());
+
+                    Evt.EventMessages[0] = "[CONFIG] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
                     Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
                 }
-                else
+                catch (Exception exc)
                 {
-                    Evt.LogEvent(CLogEvent.EventMessage.nSWITCH_TO_CONFIG, EventLogEntryType.Warning);
-
-                    // A missing key throws NullReferenceException, not
-                    // ConfigurationErrorsException, so the defaults below are not applied in that
-                    // case.
-                    try
+                    if (exc != null)
                     {
-                        // service initialization (in seconds)
-                        nTimerStartInterval = 1000 * Convert.ToInt32(ConfigurationManager.AppSettings["timerStartInterval"].ToString());
-                        // Config values are in seconds: for example, 300 becomes 300000 ms, which
-                        // is five minutes.
-                        nTimerThreadPoolInterval = 1000 * Convert.ToInt32(ConfigurationManager.AppSettings["timerThreadPoolInterval"].ToString());
+                        // The defaults are a first tick after 5 s, then one tick every 5 min.
+                        nTimerStartInterval = 5000;
+                        nTimerThreadPoolInterval = 300000;
 
-                        Evt.EventMessages[0] = "[CONFIG] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
+                        Evt.LogEvent(CLogEvent.EventMessage.nSWITCH_TO_DEFAULT_INTERVALS, EventLogEntryType.Warning);
+                        Evt.EventMessages[0] = "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
                         Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
                     }
-                    catch (ConfigurationErrorsException exc)
-                    {
-                        if (exc != null)
-                        {
-                            // The defaults are a first tick after 5 s, then one tick every 5 min.
-                            nTimerStartInterval = 5000;
-                            nTimerThreadPoolInterval = 300000;
-
-                            Evt.LogEvent(CLogEvent.EventMessage.nSWITCH_TO_DEFAULT_INTERVALS, EventLogEntryType.Warning);
-                            Evt.EventMessages[0] = "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
-                            Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
-                        }
-                    }
                 }
-
-                DBConn.Close();
-
-                AutoResetEvent autoEvent = new AutoResetEvent(false);
-
-                CServiceTimer Timer = new CServiceTimer();
-                TimerCallback timerCB = new TimerCallback(Timer.OnTimer);
-
-                // The timer is kept in a field so it is not garbage-collected; OnStop does not
-                // dispose it.
-                m_Timer = new System.Threading.Timer(timerCB, autoEvent, nTimerStartInterval, nTimerThreadPoolInterval);
             }
+
+            DBConn.Close();
+
+            AutoResetEvent autoEvent = new AutoResetEvent(false);
+
+            CServiceTimer Timer = new CServiceTimer();
+            TimerCallback timerCB = new TimerCallback(Timer.OnTimer);
+
+            // The timer is kept in a field so it is not garbage-collected; OnStop disposes it.
+            m_Timer = new System.Threading.Timer(timerCB, autoEvent, nTimerStartInterval, nTimerThreadPoolInterval);
         }// OnStart
 
 
         // Service stop
         protected override void OnStop()
         {
-
+            if (m_Timer != null)
+            {
+                m_Timer.Dispose();
+                m_Timer = null;
+            }
         }// OnStop
 
 
@@ -207,12 +211,13 @@ namespace RevampZentevikService
                             }
                         }
 
-                        if (!string.IsNullOrEmpty(strStartInterval) && !string.IsNullOrEmpty(strThreadInterval))
+                        int nStartSeconds, nThreadSeconds;
+                        if (int.TryParse(strStartInterval, out nStartSeconds) && int.TryParse(strThreadInterval, out nThreadSeconds))
                         {
-                            // Database values are in seconds. A non-numeric value throws
-                            // FormatException, which escapes OnStart.
-                            nTimerStartInterval = 1000 * Convert.ToInt32(strStartInterval);
-                            nTimerThreadPoolInterval = 1000 * Convert.ToInt32(strThreadInterval);
+                            // Database values are in seconds. A missing or non-numeric value
+                            // falls back to the config file.
+                            nTimerStartInterval = 1000 * nStartSeconds;
+                            nTimerThreadPoolInterval = 1000 * nThreadSeconds;
                             bFound = true;
                         }
                         else

@@ -149,6 +149,25 @@ namespace Revamp.Tests
         }
 
         /// <summary>
+        /// Removes the node at the path from a config; returns the config.
+        /// </summary>
+        public static XmlDocument Remove(XmlDocument doc, string strPath)
+        {
+            XmlNode node = doc.SelectSingleNode(strPath);
+            node.ParentNode.RemoveChild(node);
+            return doc;
+        }
+
+        /// <summary>
+        /// Points a service config's connection string at a port where no database listens.
+        /// </summary>
+        public static XmlDocument NoDatabase(XmlDocument doc)
+        {
+            doc.SelectSingleNode("//connectionStrings/add[@name='DBConnString_TEST']/@connectionString").Value = DB.Replace("Port=5432", "Port=1");
+            return doc;
+        }
+
+        /// <summary>
         /// Runs the action with the exe's config beside it edited, then puts the config back.
         /// </summary>
         public static void WithExeConfig(Type typeInExe, Func<string, string> edit, Action action)
@@ -178,6 +197,17 @@ namespace Revamp.Tests
                 };
                 psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + LogDir;
                 Process.Start(psi).WaitForExit();
+            }
+
+            /// <summary>
+            /// Whether the service's process is still there after a short wait for it to end.
+            /// </summary>
+            public bool Running()
+            {
+                string strLock = Path.Combine(Dir, "svc.lock");
+                for (int i = 0; i < 50 && File.Exists(strLock); i++)
+                    Thread.Sleep(100);
+                return File.Exists(strLock);
             }
 
             public void Stop()

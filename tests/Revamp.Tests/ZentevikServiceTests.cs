@@ -111,6 +111,42 @@ namespace Revamp.Tests
         }
 
         [Fact]
+        public void Z2_ABadPatientOrAFileCutShortStopsNoOtherImport()
+        {
+            string strIssued = " Issued=\"2026-11-01T10:00:00.0000000-08:00\"";
+            string strMode = "<Settings><Setting Name=\"Device Therapy Mode\">CPAP</Setting></Settings>";
+            string strXml = Patients("Z-6", "Z-5", "Z-4");
+            strXml = strXml.Remove(strXml.IndexOf(strIssued), strIssued.Length);
+            strXml = strXml.Substring(0, strXml.LastIndexOf("<Sessions>"));
+            strXml = strXml.Remove(strXml.LastIndexOf(strMode), strMode.Length);
+            string strRemote = SftpFolder("500", null, "cut-" + Today + ".xml", strXml);
+
+            new CServiceTimer().OnTimer(null);
+
+            // Z-6's device has no issue date; Z-5's session has no settings; the file ends within Z-4.
+            Assert.Contains("Z-6: ", Support.Log());
+            Assert.Contains("cut-" + Today + ".xml: ", Support.Log());
+            Assert.Equal(2, Support.Count("select count(*) from zentevik_session where device_therapy_mode = ''"));
+            Assert.Equal(1, Support.Count("select count(*) from data_file where data like '{\"patient_process\":2,%'"));
+            Assert.Empty(Directory.GetFiles("/tmp/revamp-tests-zentevik/"));
+            Assert.Contains("OnTimer Done", Support.Log());
+            Directory.Delete(strRemote, true);
+        }
+
+        [Fact]
+        public void Z2_MoreThan64BatchesAreAllWaitedFor()
+        {
+            string strRemote = SftpFolder("1", null, "export-" + Today + ".xml", Patients(Enumerable.Range(1, 65).Select(i => "Z-" + i).ToArray()));
+
+            new CServiceTimer().OnTimer(null);
+
+            Assert.Contains("A total of 65 record(s) was/were processed using 65 thread(s).", Support.Log());
+            Assert.DoesNotContain("Error while waiting", Support.Log());
+            Assert.Equal(130, Support.Count("select count(*) from zentevik_session"));
+            Directory.Delete(strRemote, true);
+        }
+
+        [Fact]
         public void Z2_WrongHostKeyDownloadsNothing()
         {
             string strRemote = SftpFolder("500", "SHA256:" + new string('A', 43), "export-" + Today + ".xml", Patients("Z-1"));
@@ -129,7 +165,28 @@ namespace Revamp.Tests
             string strRemote = SftpFolder("500", null);
             using (Support.StartService("RevampZentevikService.exe"))
                 Support.WaitForLog("Successfully connected to database.", "[DB] ntimerStartInterval ntimerThreadPoolInterval 1000  600000", "OnTimer Done");
+
+            // A non-numeric interval in the database: the config's; no local folder: each tick says so.
+            Support.Sql("update system_parameters set parameter_value = 'soon' where parameter_name = 'ZENTEVIK_SVC_START_INTERVAL'");
+            Support.ClearLog();
+            using (Support.StartService("RevampZentevikService.exe", doc => Support.Remove(doc, "//connectionStrings/add[@name='ZentevikDataDir']")))
+                Support.WaitForLog("[CONFIG] ntimerStartInterval ntimerThreadPoolInterval 5000  300000", "Local data dir setting not found.", "OnTimer Done");
             Directory.Delete(strRemote, true);
+        }
+
+        [Fact]
+        public void Z1_ServiceWithoutItsDatabaseStillTicksAndWithoutItsConnectionStringFailsToStart()
+        {
+            Support.ClearLog();
+            using (Support.StartService("RevampZentevikService.exe", doc => Support.Remove(Support.NoDatabase(doc), "//appSettings/add[@key='timerThreadPoolInterval']")))
+                Support.WaitForLog("An error occurred while connecting to the database.", "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval 5000  300000", "OnTimer Done");
+
+            Support.ClearLog();
+            using (Support.Service svc = Support.StartService("RevampZentevikService.exe", doc => Support.Remove(doc, "//connectionStrings/add[@name='DBConnString_TEST']")))
+            {
+                Support.WaitForLog("An error occurred while accessing the Revamp service configuration file.");
+                Assert.False(svc.Running());
+            }
         }
 
         [Fact]
