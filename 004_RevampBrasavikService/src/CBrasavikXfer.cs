@@ -130,13 +130,12 @@ namespace RevampBrasavikService
                                 // Just in case, read from config file
                                 try
                                 {
-                                    // A non-numeric value throws FormatException, and a missing
-                                    // key throws NullReferenceException; neither is caught here,
-                                    // since only ConfigurationErrorsException is handled.
+                                    // A non-numeric value (FormatException) or a missing key
+                                    // (NullReferenceException) falls back to the default below.
                                     m_nPatientGroup = Convert.ToInt32(ConfigurationManager.AppSettings["ListCapacity"].ToString());
                                     strEventMessages = strEventMessages + Environment.NewLine + "[CONFIG] nListCapacity " + Convert.ToString(m_nPatientGroup);
                                 }
-                                catch (ConfigurationErrorsException err1)
+                                catch (Exception err1)
                                 {
                                     if (err1 != null)
                                     {
@@ -219,7 +218,7 @@ namespace RevampBrasavikService
             try
             {
                 string strAppEnv = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
-                strRevampConnStr = ConfigurationManager.ConnectionStrings[strAppEnv].ConnectionString;
+                strRevampConnStr = ConfigurationManager.ConnectionStrings[strAppEnv]?.ConnectionString ?? throw new ConfigurationErrorsException(strAppEnv);
 
                 string strAudit = ConfigurationManager.AppSettings["AUDIT"];
                 // Only the exact value "1" turns auditing on; a missing key turns it off.
@@ -394,8 +393,13 @@ namespace RevampBrasavikService
                 {
                     try
                     {
-                        // Wait for all thread signal for a asynchronous process complete notification
-                        WaitHandle.WaitAll(threadHandle.ToArray());
+                        // Wait for each thread's signal in turn, as WaitAll takes at most 64 handles,
+                        // and release its handle once it has been set.
+                        foreach (ManualResetEvent handle in threadHandle)
+                        {
+                            handle.WaitOne();
+                            handle.Close();
+                        }
                     }
                     catch (Exception err1)
                     {

@@ -61,8 +61,9 @@ namespace RevampBrasavikService
 
 		/// <summary>
 		/// Items are handled one after another over a single DB connection and a single HttpClient.
-		/// A failure in one item's response is logged and the loop moves on to the next item. An
-		/// HttpRequestException ends the loop for all remaining items.
+		/// A failure in one item's response is logged and the loop moves on to the next item. Any
+		/// other exception, such as an HttpRequestException or a timeout, is logged and ends the
+		/// loop for all remaining items.
 		/// </summary>
 		private async Task ProcessXferItems ()
 		{
@@ -84,7 +85,7 @@ namespace RevampBrasavikService
 				// The connection string name depends on the environment, so APP_TARGET_ENV "PROD"
 				// selects "DBConnString_PROD".
 				string strConnForEnv = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
-				strCnnString = ConfigurationManager.ConnectionStrings[strConnForEnv].ConnectionString;
+				strCnnString = ConfigurationManager.ConnectionStrings[strConnForEnv]?.ConnectionString ?? throw new ConfigurationErrorsException(strConnForEnv);
 				// Auditing is on only when the value is exactly "1".
 				blnAudit = (ConfigurationManager.AppSettings["AUDIT"] == "1" ? true : false);
 			}
@@ -197,6 +198,14 @@ namespace RevampBrasavikService
 					evt.EventMessages[0] = strEvtMsg;
 					evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Error);
 				}
+			}
+			catch (Exception exc)
+			{
+				m_lStatusCode = 1;
+				m_strStatusComment = exc.Message;
+
+				evt.EventMessages[0] = exc.Message;
+				evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Error);
 			}
 			finally
 			{

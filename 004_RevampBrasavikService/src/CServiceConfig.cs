@@ -54,8 +54,9 @@ namespace RevampBrasavikService
 			}
 			xmlRdr.Close();
 
+			// Without appSettings there is nothing to scan.
 			XmlReader xmlAppSettingsRdr = XmlReader.Create(new StringReader(strAppSettingXml), settings);
-			while (xmlAppSettingsRdr.EOF == false)
+			while (strAppSettingXml.Length > 0 && xmlAppSettingsRdr.EOF == false)
 			{
 				if (xmlAppSettingsRdr.NodeType == XmlNodeType.Element)
 				{

@@ -32,11 +32,22 @@ namespace RevampBrasavikService
 			CLogEvent evt = new CLogEvent();
 			evt.LogEvent(CLogEvent.EventMessage.nTIMER_START, EventLogEntryType.Information);
 
-			CBrasavikXfer brasavikXfer = new CBrasavikXfer();
+			try
+			{
+				CBrasavikXfer brasavikXfer = new CBrasavikXfer();
 
-			brasavikXfer.ImportData();
-
-			Processing = false;
+				brasavikXfer.ImportData();
+			}
+			catch (System.Exception exc)
+			{
+				evt.EventMessages[0] = exc.Message;
+				evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Error);
+			}
+			finally
+			{
+				// Cleared whatever happened above, so the next tick runs.
+				Processing = false;
+			}
 			evt.LogEvent(CLogEvent.EventMessage.nTIMER_DONE, EventLogEntryType.Information);
 		}
 	}

@@ -61,9 +61,8 @@ namespace RevampBrasavikService
                 if (EX != null)
                 {
                     LogEvt.LogEvent(CLogEvent.EventMessage.nERROR_CONFIG_FILE, EventLogEntryType.Error);
-                    // Returning from OnStart leaves the service running with no timer, so no
-                    // transfer work is ever scheduled.
-                    return;
+                    // The start fails, so the service isn't left running with no timer.
+                    throw;
                 }
             }
             //---------------------------------------------
@@ -77,9 +76,9 @@ namespace RevampBrasavikService
                 // The connection string name is the APP_TARGET_ENV setting with a prefix, so the
                 // value "PROD" selects "DBConnString_PROD".
                 string sAppEnv = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
-                // If no connection string has that name, the indexer returns null and ToString
-                // throws a NullReferenceException, which this catch does not handle.
-                ConnString = ConfigurationManager.ConnectionStrings[sAppEnv].ToString();
+                // If no connection string has that name, that is a configuration error, which
+                // fails the start.
+                ConnString = ConfigurationManager.ConnectionStrings[sAppEnv]?.ToString() ?? throw new ConfigurationErrorsException(sAppEnv);
                 // Auditing is on only when AUDIT is exactly "1"; a missing key or any other value
                 // turns it off.
                 nAuditFlag = (ConfigurationManager.AppSettings["AUDIT"] == "1") ? true : false;
@@ -90,7 +89,7 @@ namespace RevampBrasavikService
                 if (cex != null)
                 {
                     LogEvt.LogEvent(CLogEvent.EventMessage.nERROR_CONFIG_FILE, EventLogEntryType.Error);
-                    return;
+                    throw;
                 }
             }
 
@@ -98,16 +97,20 @@ namespace RevampBrasavikService
             CDataConnection DataCnn = new CDataConnection();
 
             // The connection is needed only while the intervals are read, and it is closed before
-            // the timer starts.
-            if (!DataCnn.Connect(ConnString, 1, false))
+            // the timer starts. If the database is unreachable, the intervals come from the config
+            // file and the timer still starts, so each tick tries the database again.
+            bool bConnected = DataCnn.Connect(ConnString, 1, false);
+            if (!bConnected)
             {
                 LogEvt.LogEvent(CLogEvent.EventMessage.nERROR_CONNECTING_DB, EventLogEntryType.Error);
-                return;
             }
-            LogEvt.LogEvent(CLogEvent.EventMessage.nSUCCESS_CONN_DB, EventLogEntryType.Information);
+            else
+            {
+                LogEvt.LogEvent(CLogEvent.EventMessage.nSUCCESS_CONN_DB, EventLogEntryType.Information);
+            }
 
             //Load System parameters
-            if (LoadSystemSettings(ref DataCnn, ref nTimerStartInterval, ref nTimerThreadPoolInterval))
+            if (bConnected && LoadSystemSettings(ref DataCnn, ref nTimerStartInterval, ref nTimerThreadPoolInterval))
             {
                 LogEvt.EventMessages[0] = "[DB] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
                 LogEvt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
@@ -119,15 +122,15 @@ namespace RevampBrasavikService
                 try
                 {
                     // Config values are in seconds and are scaled to milliseconds, so 300 becomes
-                    // 300000. A missing key throws NullReferenceException and a non-numeric value
-                    // throws FormatException; neither reaches the catch below.
+                    // 300000. A missing key (NullReferenceException) or a non-numeric value
+                    // (FormatException) falls back to the defaults below.
                     nTimerStartInterval = 1000 * Convert.ToInt32(ConfigurationManager.AppSettings["timerStartInterval"].ToString());
                     nTimerThreadPoolInterval = 1000 * Convert.ToInt32(ConfigurationManager.AppSettings["timerThreadPoolInterval"].ToString());
 
                     LogEvt.EventMessages[0] = "[CONFIG] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
                     LogEvt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
                 }
-                catch (ConfigurationErrorsException cex)
+                catch (Exception cex)
                 {
                     if (cex != null)
                     {
@@ -174,16 +177,22 @@ namespace RevampBrasavikService
             TimerCallback tmCallback = new TimerCallback(ContTimer.OnTimer);
 
             // Due time is the first delay and period the repeat delay, both in milliseconds. The
-            // timer is kept in a field so it stays referenced while the service runs.
+            // timer is kept in a field so it stays referenced while the service runs; OnStop
+            // disposes it.
             m_Timer = new Timer(tmCallback, autoEvent, nTimerStartInterval, nTimerThreadPoolInterval);
         }
 
         protected override void OnStop()
         {
+            if (m_Timer != null)
+            {
+                m_Timer.Dispose();
+                m_Timer = null;
+            }
         }
 
         /// <summary>
-        /// Returns true only when both interval parameters are found with non-empty values. Parsed
+        /// Returns true only when both interval parameters are found with numeric values. Parsed
         /// values are written to the ref arguments in milliseconds; on false they are left
         /// unchanged.
         /// </summary>
@@ -230,12 +239,13 @@ namespace RevampBrasavikService
                         // The check runs after each table, so parameters collected from earlier
                         // tables still count. A later table can reset bSuccess to false only while
                         // a value is still missing.
-                        if (!String.IsNullOrEmpty(sTimerStartInterval) && !String.IsNullOrEmpty(sTimerThreadPoolInterval))
+                        int nStartSeconds, nThreadPoolSeconds;
+                        if (int.TryParse(sTimerStartInterval, out nStartSeconds) && int.TryParse(sTimerThreadPoolInterval, out nThreadPoolSeconds))
                         {
-                            // Database values are seconds; a value of 5 gives 5000 ms. A
-                            // non-numeric value throws here, and nothing in OnStart catches it.
-                            nTimerStartInterval = 1000 * Convert.ToInt32(sTimerStartInterval);
-                            nTimerThreadPoolInterval = 1000 * Convert.ToInt32(sTimerThreadPoolInterval);
+                            // Database values are seconds; a value of 5 gives 5000 ms. A missing
+                            // or non-numeric value falls back to the config file.
+                            nTimerStartInterval = 1000 * nStartSeconds;
+                            nTimerThreadPoolInterval = 1000 * nThreadPoolSeconds;
                             bSuccess = true;
                         }
                         else

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.ServiceProcess;
 using AvxApi;
 using DalvaNo;
@@ -70,6 +72,31 @@ namespace Revamp.Tests
         }
 
         [Fact]
+        public void B2_MoreThan64GroupsAreAllWaitedFor()
+        {
+            JObject[] patients = Enumerable.Range(1, 65).Select(i => Support.AvxPatient("E-" + i, "S-" + i, "1960-01-01", Support.AvxSession(1))).ToArray();
+            CAvxApiServer avx = StartAvxWithSettings("1", patients);
+            // The in-process stand-in answers on the same thread pool that the 65 groups block.
+            ThreadPool.GetMinThreads(out int nWorkers, out int nPorts);
+            ThreadPool.SetMinThreads(100, 100);
+            try
+            {
+                Support.Sql("insert into patient_vendor select 'P-' || i, 2, 'E-' || i, current_date - 2 from generate_series(1, 65) i");
+
+                new CServiceTimer().OnTimer(null);
+
+                Assert.Contains("The list will be process using 65 threads of 1 items each.", Support.Log());
+                Assert.DoesNotContain("Error while waiting", Support.Log());
+                Assert.Equal(65, Support.Count("select count(*) from cpap_session"));
+            }
+            finally
+            {
+                ThreadPool.SetMinThreads(nWorkers, nPorts);
+                avx.Stop();
+            }
+        }
+
+        [Fact]
         public void B2_LookupResponseWithoutPatientDataOrWithAnotherEcnIsRefused()
         {
             CBrasavikXferList list = new CBrasavikXferList("http://127.0.0.1/", string.Empty);
@@ -96,10 +123,25 @@ namespace Revamp.Tests
             using (Support.StartService("RevampBrasavikService.exe"))
                 Support.WaitForLog("Successfully connected to database.", "[DB] ntimerStartInterval ntimerThreadPoolInterval 1000  600000", "OnTimer Done");
 
-            Support.ResetDatabase();
+            Support.ResetDatabase("BRASAVIK_SVC_START_INTERVAL", "soon", "BRASAVIK_SVC_THREAD_INTERVAL", "600");
             Support.ClearLog();
             using (Support.StartService("RevampBrasavikService.exe"))
                 Support.WaitForLog("[CONFIG] ntimerStartInterval ntimerThreadPoolInterval 5000  300000");
+        }
+
+        [Fact]
+        public void B1_ServiceWithoutItsDatabaseStillTicksAndWithoutItsConnectionStringFailsToStart()
+        {
+            Support.ClearLog();
+            using (Support.StartService("RevampBrasavikService.exe", doc => Support.Remove(Support.NoDatabase(doc), "//appSettings/add[@key='timerThreadPoolInterval']")))
+                Support.WaitForLog("An error occurred while connecting to the database.", "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval 5000  300000", "OnTimer Done");
+
+            Support.ClearLog();
+            using (Support.Service svc = Support.StartService("RevampBrasavikService.exe", doc => Support.Remove(doc, "//connectionStrings/add[@name='DBConnString_TEST']")))
+            {
+                Support.WaitForLog("An error occurred while accessing the Revamp service configuration file.");
+                Assert.False(svc.Running());
+            }
         }
 
         [Fact]
