@@ -102,11 +102,15 @@ namespace RevampService
         }
 
         /// <summary>
-        /// The timer is neither stopped nor disposed here, so a running batch is not cancelled on
-        /// stop.
+        /// The timer is disposed, so no batch starts after stop; a running batch is not cancelled.
         /// </summary>
         protected override void OnStop()
         {
+            if (m_Timer != null)
+            {
+                m_Timer.Dispose();
+                m_Timer = null;
+            }
         }
 
         protected override void Dispose(bool disposing)
