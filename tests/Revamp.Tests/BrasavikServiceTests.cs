@@ -118,10 +118,12 @@ namespace Revamp.Tests
         [Fact]
         public void B1_ServiceReadsItsIntervalsFromTheDatabaseElseFromItsConfig()
         {
-            Support.ResetDatabase("BRASAVIK_SVC_START_INTERVAL", "1", "BRASAVIK_SVC_THREAD_INTERVAL", "600");
+            // No list capacity in the database nor in the config: the default.
+            Support.ResetDatabase("BRASAVIK_SVC_START_INTERVAL", "1", "BRASAVIK_SVC_THREAD_INTERVAL", "600",
+                "BRASAVIK_AVX_BASEADDRESS", "http://127.0.0.1:1/", "BRASAVIK_AVX_CREDENTIALS", "revamp:avx-test");
             Support.ClearLog();
-            using (Support.StartService("RevampBrasavikService.exe"))
-                Support.WaitForLog("Successfully connected to database.", "[DB] ntimerStartInterval ntimerThreadPoolInterval 1000  600000", "OnTimer Done");
+            using (Support.StartService("RevampBrasavikService.exe", doc => Support.Remove(doc, "//appSettings/add[@key='ListCapacity']")))
+                Support.WaitForLog("Successfully connected to database.", "[DB] ntimerStartInterval ntimerThreadPoolInterval 1000  600000", "[DEFAULT] nListCapacity 100", "OnTimer Done");
 
             Support.ResetDatabase("BRASAVIK_SVC_START_INTERVAL", "soon", "BRASAVIK_SVC_THREAD_INTERVAL", "600");
             Support.ClearLog();

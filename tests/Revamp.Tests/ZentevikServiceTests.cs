@@ -162,9 +162,10 @@ namespace Revamp.Tests
         [Fact]
         public void Z1_ServiceReadsItsIntervalsFromTheDatabaseAndTicks()
         {
-            string strRemote = SftpFolder("500", null);
-            using (Support.StartService("RevampZentevikService.exe"))
-                Support.WaitForLog("Successfully connected to database.", "[DB] ntimerStartInterval ntimerThreadPoolInterval 1000  600000", "OnTimer Done");
+            // No list capacity in the database nor in the config: the default.
+            string strRemote = SftpFolder(null, null, "export-" + Today + ".xml", Patients("Z-1"));
+            using (Support.StartService("RevampZentevikService.exe", doc => Support.Remove(doc, "//appSettings/add[@key='ListCapacity']")))
+                Support.WaitForLog("Successfully connected to database.", "[DB] ntimerStartInterval ntimerThreadPoolInterval 1000  600000", "[DEFAULT] nListCapacity 500", "OnTimer Done");
 
             // A non-numeric interval in the database: the config's; no local folder: each tick says so.
             Support.Sql("update system_parameters set parameter_value = 'soon' where parameter_name = 'ZENTEVIK_SVC_START_INTERVAL'");
