@@ -49,14 +49,13 @@ namespace RevampBrasavikService
 		}
 
 		/// <summary>
-		/// Blocks this pool thread until the async run finishes, then signals the waiting caller.
+		/// Starts the async run and signals the waiting caller when it ends, however it ends. The
+		/// pool thread isn't blocked meanwhile, so the run's continuations always find one.
 		/// </summary>
 		public void DoWork(Object state)
 		{
-			ProcessXferItems().Wait();
-		
 			ManualResetEvent mrh = (ManualResetEvent)state;
-			mrh.Set();
+			ProcessXferItems().ContinueWith(task => mrh.Set());
 		}
 
 		/// <summary>

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.ServiceProcess;
 using AvxApi;
 using DalvaNo;
@@ -76,9 +75,6 @@ namespace Revamp.Tests
         {
             JObject[] patients = Enumerable.Range(1, 65).Select(i => Support.AvxPatient("E-" + i, "S-" + i, "1960-01-01", Support.AvxSession(1))).ToArray();
             CAvxApiServer avx = StartAvxWithSettings("1", patients);
-            // The in-process stand-in answers on the same thread pool that the 65 groups block.
-            ThreadPool.GetMinThreads(out int nWorkers, out int nPorts);
-            ThreadPool.SetMinThreads(100, 100);
             try
             {
                 Support.Sql("insert into patient_vendor select 'P-' || i, 2, 'E-' || i, current_date - 2 from generate_series(1, 65) i");
@@ -89,11 +85,7 @@ namespace Revamp.Tests
                 Assert.DoesNotContain("Error while waiting", Support.Log());
                 Assert.Equal(65, Support.Count("select count(*) from cpap_session"));
             }
-            finally
-            {
-                ThreadPool.SetMinThreads(nWorkers, nPorts);
-                avx.Stop();
-            }
+            finally { avx.Stop(); }
         }
 
         [Fact]
