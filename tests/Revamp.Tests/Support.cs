@@ -168,6 +168,24 @@ namespace Revamp.Tests
         }
 
         /// <summary>
+        /// Starts the service without its database and its timerThreadPoolInterval: it ticks on the
+        /// default intervals; then without its connection string: it fails to start.
+        /// </summary>
+        public static void StartWithoutDatabaseThenWithoutConnectionString(string strExe)
+        {
+            ClearLog();
+            using (StartService(strExe, doc => Remove(NoDatabase(doc), "//appSettings/add[@key='timerThreadPoolInterval']")))
+                WaitForLog("An error occurred while connecting to the database.", "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval 5000  300000", "OnTimer Done");
+
+            ClearLog();
+            using (Service svc = StartService(strExe, doc => Remove(doc, "//connectionStrings/add[@name='DBConnString_TEST']")))
+            {
+                WaitForLog("An error occurred while accessing the Revamp service configuration file.");
+                Assert.False(svc.Running());
+            }
+        }
+
+        /// <summary>
         /// Runs the action with the exe's config beside it edited, then puts the config back.
         /// </summary>
         public static void WithExeConfig(Type typeInExe, Func<string, string> edit, Action action)

@@ -178,16 +178,7 @@ namespace Revamp.Tests
         [Fact]
         public void Z1_ServiceWithoutItsDatabaseStillTicksAndWithoutItsConnectionStringFailsToStart()
         {
-            Support.ClearLog();
-            using (Support.StartService("RevampZentevikService.exe", doc => Support.Remove(Support.NoDatabase(doc), "//appSettings/add[@key='timerThreadPoolInterval']")))
-                Support.WaitForLog("An error occurred while connecting to the database.", "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval 5000  300000", "OnTimer Done");
-
-            Support.ClearLog();
-            using (Support.Service svc = Support.StartService("RevampZentevikService.exe", doc => Support.Remove(doc, "//connectionStrings/add[@name='DBConnString_TEST']")))
-            {
-                Support.WaitForLog("An error occurred while accessing the Revamp service configuration file.");
-                Assert.False(svc.Running());
-            }
+            Support.StartWithoutDatabaseThenWithoutConnectionString("RevampZentevikService.exe");
         }
 
         [Fact]
