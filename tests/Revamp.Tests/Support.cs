@@ -214,7 +214,8 @@ namespace Revamp.Tests
                     WorkingDirectory = Dir
                 };
                 psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + LogDir;
-                Process.Start(psi).WaitForExit();
+                using (Process p = Process.Start(psi))
+                    p.WaitForExit();
             }
 
             /// <summary>
@@ -235,9 +236,11 @@ namespace Revamp.Tests
                     Thread.Sleep(100);
                 if (File.Exists(strLock))
                 {
-                    Process p = Process.GetProcessById(int.Parse(File.ReadAllText(strLock).Trim()));
-                    p.Kill();
-                    p.WaitForExit();
+                    using (Process p = Process.GetProcessById(int.Parse(File.ReadAllText(strLock).Trim())))
+                    {
+                        p.Kill();
+                        p.WaitForExit();
+                    }
                     File.Delete(strLock);
                 }
             }
