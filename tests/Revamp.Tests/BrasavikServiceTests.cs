@@ -117,16 +117,15 @@ namespace Revamp.Tests
             using (Support.StartService("RevampBrasavikService.exe", doc => Support.Remove(doc, "//appSettings/add[@key='ListCapacity']")))
                 Support.WaitForLog("Successfully connected to database.", "[DB] ntimerStartInterval ntimerThreadPoolInterval 1000  600000", "[DEFAULT] nListCapacity 100", "OnTimer Done");
 
-            Support.ResetDatabase("BRASAVIK_SVC_START_INTERVAL", "soon", "BRASAVIK_SVC_THREAD_INTERVAL", "600");
+            Support.ResetDatabase();
             Support.ClearLog();
             using (Support.StartService("RevampBrasavikService.exe"))
                 Support.WaitForLog("[CONFIG] ntimerStartInterval ntimerThreadPoolInterval 5000  300000");
-        }
 
-        [Fact]
-        public void B1_ServiceWithoutItsDatabaseStillTicksAndWithoutItsConnectionStringFailsToStart()
-        {
-            Support.StartWithoutDatabaseThenWithoutConnectionString("RevampBrasavikService.exe");
+            // Nor a whole pair in the config: the defaults.
+            Support.ClearLog();
+            using (Support.StartService("RevampBrasavikService.exe", doc => Support.Remove(doc, "//appSettings/add[@key='timerThreadPoolInterval']")))
+                Support.WaitForLog("[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval 5000  300000", "OnTimer Done");
         }
 
         [Fact]

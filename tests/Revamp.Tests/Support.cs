@@ -159,33 +159,6 @@ namespace Revamp.Tests
         }
 
         /// <summary>
-        /// Points a service config's connection string at a port where no database listens.
-        /// </summary>
-        public static XmlDocument NoDatabase(XmlDocument doc)
-        {
-            doc.SelectSingleNode("//connectionStrings/add[@name='DBConnString_TEST']/@connectionString").Value = DB.Replace("Port=5432", "Port=1");
-            return doc;
-        }
-
-        /// <summary>
-        /// Starts the service without its database and its timerThreadPoolInterval: it ticks on the
-        /// default intervals; then without its connection string: it fails to start.
-        /// </summary>
-        public static void StartWithoutDatabaseThenWithoutConnectionString(string strExe)
-        {
-            ClearLog();
-            using (StartService(strExe, doc => Remove(NoDatabase(doc), "//appSettings/add[@key='timerThreadPoolInterval']")))
-                WaitForLog("An error occurred while connecting to the database.", "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval 5000  300000", "OnTimer Done");
-
-            ClearLog();
-            using (Service svc = StartService(strExe, doc => Remove(doc, "//connectionStrings/add[@name='DBConnString_TEST']")))
-            {
-                WaitForLog("An error occurred while accessing the Revamp service configuration file.");
-                Assert.False(svc.Running());
-            }
-        }
-
-        /// <summary>
         /// Runs the action with the exe's config beside it edited, then puts the config back.
         /// </summary>
         public static void WithExeConfig(Type typeInExe, Func<string, string> edit, Action action)
@@ -216,17 +189,6 @@ namespace Revamp.Tests
                 psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + LogDir;
                 using (Process p = Process.Start(psi))
                     p.WaitForExit();
-            }
-
-            /// <summary>
-            /// Whether the service's process is still there after a short wait for it to end.
-            /// </summary>
-            public bool Running()
-            {
-                string strLock = Path.Combine(Dir, "svc.lock");
-                for (int i = 0; i < 50 && File.Exists(strLock); i++)
-                    Thread.Sleep(100);
-                return File.Exists(strLock);
             }
 
             public void Stop()

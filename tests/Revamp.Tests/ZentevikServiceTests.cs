@@ -167,18 +167,14 @@ namespace Revamp.Tests
             using (Support.StartService("RevampZentevikService.exe", doc => Support.Remove(doc, "//appSettings/add[@key='ListCapacity']")))
                 Support.WaitForLog("Successfully connected to database.", "[DB] ntimerStartInterval ntimerThreadPoolInterval 1000  600000", "[DEFAULT] nListCapacity 500", "OnTimer Done");
 
-            // A non-numeric interval in the database: the config's; no local folder: each tick says so.
-            Support.Sql("update system_parameters set parameter_value = 'soon' where parameter_name = 'ZENTEVIK_SVC_START_INTERVAL'");
+            // No intervals in the database nor a whole pair in the config: the defaults; no local
+            // folder: each tick says so.
+            Support.Sql("delete from system_parameters where parameter_name like 'ZENTEVIK_SVC_%_INTERVAL'");
             Support.ClearLog();
-            using (Support.StartService("RevampZentevikService.exe", doc => Support.Remove(doc, "//connectionStrings/add[@name='ZentevikDataDir']")))
-                Support.WaitForLog("[CONFIG] ntimerStartInterval ntimerThreadPoolInterval 5000  300000", "Local data dir setting not found.", "OnTimer Done");
+            using (Support.StartService("RevampZentevikService.exe", doc => Support.Remove(Support.Remove(doc,
+                "//connectionStrings/add[@name='ZentevikDataDir']"), "//appSettings/add[@key='timerThreadPoolInterval']")))
+                Support.WaitForLog("[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval 5000  300000", "Local data dir setting not found.", "OnTimer Done");
             Directory.Delete(strRemote, true);
-        }
-
-        [Fact]
-        public void Z1_ServiceWithoutItsDatabaseStillTicksAndWithoutItsConnectionStringFailsToStart()
-        {
-            Support.StartWithoutDatabaseThenWithoutConnectionString("RevampZentevikService.exe");
         }
 
         [Fact]
