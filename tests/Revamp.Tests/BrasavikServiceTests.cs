@@ -21,7 +21,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void B2_OneTickSavesTheSessionsOfTheGapForEachPatient()
+        public void OneTickSavesTheSessionsOfTheGapForEachPatient()
         {
             CAvxApiServer avx = StartAvxWithSettings("10",
                 Support.AvxPatient("E-1", "S-1", "1960-01-01", Support.AvxSession(5), Support.AvxSession(2), Support.AvxSession(0)),
@@ -43,7 +43,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void B2_GroupsOfListCapacityAreAllProcessedAndBadSessionsOrResponsesSaveNothing()
+        public void GroupsOfListCapacityAreAllProcessedAndBadSessionsOrResponsesSaveNothing()
         {
             CAvxApiServer avx = StartAvxWithSettings("2",
                 Support.AvxPatient("E-A", "S-A", "1960-01-01", Support.AvxSession(0, "0"), Support.AvxSession(1, "300", 2)),
@@ -71,7 +71,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void B2_MoreThan64GroupsAreAllWaitedFor()
+        public void MoreThan64GroupsAreAllWaitedFor()
         {
             JObject[] patients = Enumerable.Range(1, 65).Select(i => Support.AvxPatient("E-" + i, "S-" + i, "1960-01-01", Support.AvxSession(1))).ToArray();
             CAvxApiServer avx = StartAvxWithSettings("1", patients);
@@ -89,7 +89,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void B2_LookupResponseWithoutPatientDataOrWithAnotherEcnIsRefused()
+        public void LookupResponseWithoutPatientDataOrWithAnotherEcnIsRefused()
         {
             CBrasavikXferList list = new CBrasavikXferList("http://127.0.0.1/", string.Empty);
             MethodInfo validate = typeof(CBrasavikXferList).GetMethod("ValidateLookupResponse", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -108,7 +108,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void B1_ServiceReadsItsIntervalsFromTheDatabaseElseFromItsConfig()
+        public void ServiceReadsItsIntervalsFromTheDatabaseElseFromItsConfig()
         {
             // No list capacity in the database nor in the config: the default.
             Support.ResetDatabase("BRASAVIK_SVC_START_INTERVAL", "1", "BRASAVIK_SVC_THREAD_INTERVAL", "600",
@@ -129,7 +129,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void B3_InstallerTakesNameAndDescriptionFromTheExeConfig()
+        public void InstallerTakesNameAndDescriptionFromTheExeConfig()
         {
             Support.WithExeConfig(typeof(ProjectInstaller), c => c.Replace("value=\"RevampBrasavikService\"", "value=\"BrasavikQA\"").Replace("Downloads CPAP", "Fetches CPAP"), () =>
             {

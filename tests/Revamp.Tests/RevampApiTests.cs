@@ -34,7 +34,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void A1_VendorApiStatus()
+        public void VendorApiStatus()
         {
             CAvxApiServer avx = StartAvx();
             JObject status = Call("api/service/2");
@@ -55,7 +55,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void A2_PatientLookupSavesTheSessionsOfItsGap()
+        public void PatientLookupSavesTheSessionsOfItsGap()
         {
             CAvxApiServer avx = StartAvx();
             try
@@ -84,7 +84,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void A3_PatientIdSearchForEachVendor()
+        public void PatientIdSearchForEachVendor()
         {
             CAvxApiServer avx = StartAvx();
             try

@@ -6,7 +6,7 @@ namespace Revamp.Tests
     public class RevampServiceTests
     {
         [Fact]
-        public void R1_ServiceStartsProtectsItsConnectionStringAndTicks()
+        public void ServiceStartsProtectsItsConnectionStringAndTicks()
         {
             Support.ClearLog();
             using (Support.Service svc = Support.StartService("RevampService.exe"))
@@ -24,7 +24,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void R1_ServiceLogsAFailedConnection()
+        public void ServiceLogsAFailedConnection()
         {
             Support.ClearLog();
             using (Support.StartService("RevampService.exe", doc =>
@@ -35,7 +35,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void R2_OneTickRunsTheWholeBatch()
+        public void OneTickRunsTheWholeBatch()
         {
             Support.ClearLog();
             new RevampService.CServiceTimer().OnTimer(null);

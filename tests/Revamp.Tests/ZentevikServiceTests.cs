@@ -60,7 +60,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void Z2_OneTickDownloadsImportsAndRecordsNewFilesOnly()
+        public void OneTickDownloadsImportsAndRecordsNewFilesOnly()
         {
             string strRemote = SftpFolder("500", null,
                 "Clinic A/export-" + Today + ".xml", Patients("Z-1", "Z-2"),
@@ -91,7 +91,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void Z2_BatchesOfListCapacityAreAllSavedAndPatientsGetLinked()
+        public void BatchesOfListCapacityAreAllSavedAndPatientsGetLinked()
         {
             string strRemote = SftpFolder("2", null, "export-" + Today + ".xml", Patients("Z-1", "Z-2", "Z-3"));
             Support.Sql("insert into patient_vendor values ('P-1', 1, 'Z-1', current_date)");
@@ -111,7 +111,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void Z2_ABadPatientOrAFileCutShortStopsNoOtherImport()
+        public void ABadPatientOrAFileCutShortStopsNoOtherImport()
         {
             string strIssued = " Issued=\"2026-11-01T10:00:00.0000000-08:00\"";
             string strMode = "<Settings><Setting Name=\"Device Therapy Mode\">CPAP</Setting></Settings>";
@@ -134,7 +134,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void Z2_MoreThan64BatchesAreAllWaitedFor()
+        public void MoreThan64BatchesAreAllWaitedFor()
         {
             string strRemote = SftpFolder("1", null, "export-" + Today + ".xml", Patients(Enumerable.Range(1, 65).Select(i => "Z-" + i).ToArray()));
 
@@ -147,7 +147,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void Z2_WrongHostKeyDownloadsNothing()
+        public void WrongHostKeyDownloadsNothing()
         {
             string strRemote = SftpFolder("500", "SHA256:" + new string('A', 43), "export-" + Today + ".xml", Patients("Z-1"));
 
@@ -160,7 +160,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void Z1_ServiceReadsItsIntervalsFromTheDatabaseAndTicks()
+        public void ServiceReadsItsIntervalsFromTheDatabaseAndTicks()
         {
             // No list capacity in the database nor in the config: the default.
             string strRemote = SftpFolder(null, null, "export-" + Today + ".xml", Patients("Z-1"));
@@ -178,7 +178,7 @@ namespace Revamp.Tests
         }
 
         [Fact]
-        public void Z3_InstallerTakesNameAndDescriptionFromTheExeConfig()
+        public void InstallerTakesNameAndDescriptionFromTheExeConfig()
         {
             Support.WithExeConfig(typeof(ProjectInstaller), c => c.Replace("value=\"RevampZentevikService\"", "value=\"ZentevikQA\"").Replace("Downloads Zentevik", "Fetches Zentevik"), () =>
             {
