@@ -234,7 +234,7 @@ namespace RevampBrasavikService
 
             // open our DB connection
             cnn = new CDataConnection();
-            if (cnn.Connect(strRevampConnStr, 1, bAudit) == false)
+            if (cnn.Connect(strRevampConnStr, (long)CDataConnection.DATABASE_TYPE.ORACLE, bAudit) == false)
             {
                 m_lStatusCode = 1;
                 m_strStatusComment = evt.EventMessages[(int)EventMessage.nERROR_CONNECTING_DB];

@@ -93,7 +93,7 @@ namespace RevampBrasavikService
 				if (exc != null)
 				{
 					m_lStatusCode = 1;
-					m_strStatusComment = evt.EventMessages[13];
+					m_strStatusComment = evt.EventMessages[(int)CLogEvent.EventMessage.nERROR_THREAD_CONFIG_FILE];
 
 					evt.LogEvent(CLogEvent.EventMessage.nERROR_THREAD_CONFIG_FILE, EventLogEntryType.Error);
 
@@ -102,10 +102,10 @@ namespace RevampBrasavikService
 			}
 
 			cnn = new DataAccess.CDataConnection();
-			if (cnn.Connect(strCnnString, 1, blnAudit) == false)
+			if (cnn.Connect(strCnnString, (long)CDataConnection.DATABASE_TYPE.ORACLE, blnAudit) == false)
 			{
 				m_lStatusCode = 1;
-				m_strStatusComment = evt.EventMessages[14];
+				m_strStatusComment = evt.EventMessages[(int)CLogEvent.EventMessage.nERROR_CONNECTING_DB];
 
 				evt.LogEvent(CLogEvent.EventMessage.nERROR_CONNECTING_DB, EventLogEntryType.Error);
 
@@ -159,7 +159,7 @@ namespace RevampBrasavikService
 									if (m_lStatusCode == 1)
 									{
 										// Slot 0 is used as scratch text for the detail message.
-										evt.EventMessages[0] = evt.EventMessages[10] + " " + m_strStatusComment + " Reference " + itemXfer.ExternalID + ".";
+										evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = evt.EventMessages[(int)CLogEvent.EventMessage.nINVALID_FORMAT_RESPONSE] + " " + m_strStatusComment + " Reference " + itemXfer.ExternalID + ".";
 										evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Warning);
 									}
 								}
@@ -169,7 +169,7 @@ namespace RevampBrasavikService
 								if (exc != null)
 								{
 									m_lStatusCode = 1;
-									m_strStatusComment = evt.EventMessages[17];
+									m_strStatusComment = evt.EventMessages[(int)CLogEvent.EventMessage.nERROR_READING_ASYNC];
 
 									evt.LogEvent(CLogEvent.EventMessage.nERROR_READING_ASYNC, EventLogEntryType.Error);
 								}
@@ -178,7 +178,7 @@ namespace RevampBrasavikService
 						else
 						{
 							m_lStatusCode = 1;
-							m_strStatusComment = evt.EventMessages[11];
+							m_strStatusComment = evt.EventMessages[(int)CLogEvent.EventMessage.nUNSUCCESS_RESPONSE];
 
 							evt.LogEvent(CLogEvent.EventMessage.nUNSUCCESS_RESPONSE, EventLogEntryType.Error);
 						}
@@ -194,7 +194,7 @@ namespace RevampBrasavikService
 					strEvtMsg = "HttpRequestException";
 					m_strStatusComment = strEvtMsg;
 
-					evt.EventMessages[0] = strEvtMsg;
+					evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = strEvtMsg;
 					evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Error);
 				}
 			}
@@ -203,7 +203,7 @@ namespace RevampBrasavikService
 				m_lStatusCode = 1;
 				m_strStatusComment = exc.Message;
 
-				evt.EventMessages[0] = exc.Message;
+				evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = exc.Message;
 				evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Error);
 			}
 			finally

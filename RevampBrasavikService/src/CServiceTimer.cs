@@ -40,7 +40,7 @@ namespace RevampBrasavikService
 			}
 			catch (System.Exception exc)
 			{
-				evt.EventMessages[0] = exc.Message;
+				evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = exc.Message;
 				evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Error);
 			}
 			finally

@@ -99,7 +99,7 @@ namespace RevampBrasavikService
             // The connection is needed only while the intervals are read, and it is closed before
             // the timer starts. If the database is unreachable, the intervals come from the config
             // file and the timer still starts, so each tick tries the database again.
-            bool bConnected = DataCnn.Connect(ConnString, 1, false);
+            bool bConnected = DataCnn.Connect(ConnString, (long)CDataConnection.DATABASE_TYPE.ORACLE, false);
             if (!bConnected)
             {
                 LogEvt.LogEvent(CLogEvent.EventMessage.nERROR_CONNECTING_DB, EventLogEntryType.Error);
@@ -112,7 +112,7 @@ namespace RevampBrasavikService
             //Load System parameters
             if (bConnected && LoadSystemSettings(ref DataCnn, ref nTimerStartInterval, ref nTimerThreadPoolInterval))
             {
-                LogEvt.EventMessages[0] = "[DB] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
+                LogEvt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = "[DB] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
                 LogEvt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
             }
             else
@@ -127,7 +127,7 @@ namespace RevampBrasavikService
                     nTimerStartInterval = 1000 * Convert.ToInt32(ConfigurationManager.AppSettings["timerStartInterval"].ToString());
                     nTimerThreadPoolInterval = 1000 * Convert.ToInt32(ConfigurationManager.AppSettings["timerThreadPoolInterval"].ToString());
 
-                    LogEvt.EventMessages[0] = "[CONFIG] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
+                    LogEvt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = "[CONFIG] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
                     LogEvt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
                 }
                 catch (Exception cex)
@@ -141,7 +141,7 @@ namespace RevampBrasavikService
 
                         LogEvt.LogEvent(CLogEvent.EventMessage.nSWITCH_TO_DEFAULT_INTERVALS, EventLogEntryType.Warning);
 
-                        LogEvt.EventMessages[0] = "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
+                        LogEvt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
                         LogEvt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
                     }
                 }

@@ -56,7 +56,7 @@ namespace RevampService
 
             CDataConnection dcDataConnection = new CDataConnection();
             // Only a reachability check; failure is logged but the timer is still scheduled below.
-            if (!dcDataConnection.Connect(strDBConnect, 1, false))
+            if (!dcDataConnection.Connect(strDBConnect, (long)CDataConnection.DATABASE_TYPE.ORACLE, false))
             {
                 CLogEvent lgLogEvent = new CLogEvent();
                 lgLogEvent.LogEvent("An error occurred while connecting to the database.", EventLogEntryType.Error);

@@ -178,7 +178,7 @@ namespace RevampZentevikService
             // Only the last error message is logged.
             if (nRetVal != 0)
             {
-                evt.EventMessages[0] = strError;
+                evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = strError;
                 evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Error);
             }
 
@@ -219,7 +219,7 @@ namespace RevampZentevikService
             DBConn = new CDataConnection();
             // Every return path after a successful connect closes it: either here after a settings
             // failure, or at the end of the method.
-            bool bConnected = DBConn.Connect(dbconn, 1, audit);
+            bool bConnected = DBConn.Connect(dbconn, (long)CDataConnection.DATABASE_TYPE.ORACLE, audit);
 
             if (!bConnected)
             {

@@ -60,7 +60,7 @@ namespace RevampZentevikService
                     }
                     else
                     {
-                        Evt.EventMessages[0] = string.Format("Found {0} file(s) to process.", nFilesToProcess);
+                        Evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = string.Format("Found {0} file(s) to process.", nFilesToProcess);
                         Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
 
                         // Load Zentevik xml files to RevampZentevik tables

@@ -73,7 +73,7 @@ namespace RevampZentevikService
 
          conn = new CDataConnection();
 
-         if (!conn.Connect(strConnString, 1, bAudit))
+         if (!conn.Connect(strConnString, (long)CDataConnection.DATABASE_TYPE.ORACLE, bAudit))
          {
             objLog.LogEvent(CLogEvent.EventMessage.nERROR_CONNECTING_DB, EventLogEntryType.Error);
             return false;
@@ -398,7 +398,7 @@ namespace RevampZentevikService
 
          conn = new CDataConnection();
 
-         if (!conn.Connect(strConnString, 1, bAudit))
+         if (!conn.Connect(strConnString, (long)CDataConnection.DATABASE_TYPE.ORACLE, bAudit))
          {
             objLog.LogEvent(CLogEvent.EventMessage.nERROR_CONNECTING_DB, EventLogEntryType.Error);
             return;

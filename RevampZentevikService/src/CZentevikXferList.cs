@@ -69,7 +69,7 @@ namespace RevampZentevikService
             oConn = new CDataConnection();
             // One connection is shared by all items in order, so items are saved one after
             // another, never in parallel.
-            bool bConn = oConn.Connect(strConn, 1, false);              // 1 connection (not pooled), ignore specified connection timeout
+            bool bConn = oConn.Connect(strConn, (long)CDataConnection.DATABASE_TYPE.ORACLE, false);
             if (bConn == false)
             {
                 //  PATH: cannot connect to DB. stop processing and log error

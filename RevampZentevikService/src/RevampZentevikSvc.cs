@@ -90,13 +90,13 @@ namespace RevampZentevikService
             }
 
             CDataConnection DBConn = new CDataConnection();
-            bool bConnected = DBConn.Connect(dbconn, 1, false);
+            bool bConnected = DBConn.Connect(dbconn, (long)CDataConnection.DATABASE_TYPE.ORACLE, false);
 
             // If the database is unreachable, the intervals come from the config file and the timer
             // still starts, so each tick tries the database again.
             if (bConnected == false)
             {
-                Evt.EventMessages[0] = DBConn.Status;
+                Evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = DBConn.Status;
                 Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Error);
                 Evt.LogEvent(CLogEvent.EventMessage.nERROR_CONNECTING_DB, EventLogEntryType.Error);
             }
@@ -108,7 +108,7 @@ namespace RevampZentevikService
             bool bIntervals = bConnected && LoadSystemSettings(ref DBConn, ref nTimerStartInterval, ref nTimerThreadPoolInterval);
             if (bIntervals)
             {
-                Evt.EventMessages[0] = "[DB] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
+                Evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = "[DB] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
                 Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
             }
             else
@@ -125,7 +125,7 @@ namespace RevampZentevikService
                     // is five minutes.
                     nTimerThreadPoolInterval = 1000 * Convert.ToInt32(ConfigurationManager.AppSettings["timerThreadPoolInterval"].ToString());
 
-                    Evt.EventMessages[0] = "[CONFIG] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
+                    Evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = "[CONFIG] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
                     Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
                 }
                 catch (Exception exc)
@@ -137,7 +137,7 @@ namespace RevampZentevikService
                         nTimerThreadPoolInterval = 300000;
 
                         Evt.LogEvent(CLogEvent.EventMessage.nSWITCH_TO_DEFAULT_INTERVALS, EventLogEntryType.Warning);
-                        Evt.EventMessages[0] = "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
+                        Evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = "[DEFAULT] ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval);
                         Evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Information);
                     }
                 }
