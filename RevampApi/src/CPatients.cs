@@ -78,7 +78,7 @@ namespace RevampApi
             string szConnstring = string.Empty;
             bool bDoAudit = true;
             string strExternalID = string.Empty;
-            string strVended = string.Empty;
+            string strVendor = string.Empty;
             string strVendorGap = string.Empty;
 
             szConnstring = ConfigurationManager.ConnectionStrings["DBConnString"].ConnectionString;
@@ -101,8 +101,8 @@ namespace RevampApi
             CDataParameterList ParamList = new CDataParameterList(String.Empty, String.Empty, 0);
             ParamList.AddInputParameter("pi_vPatientID", strPatientID);
 
-            CDataSet DataSet = new CDataSet();
-            DataSet ds = DataSet.GetOracleDataSet(cDataConnection, "PCK_API.GetExternalIDWithGAPRS", ParamList, out lStatusCode, out strStatusComment);
+            CDataSet cDataSet = new CDataSet();
+            DataSet ds = cDataSet.GetOracleDataSet(cDataConnection, "PCK_API.GetExternalIDWithGAPRS", ParamList, out lStatusCode, out strStatusComment);
             if (lStatusCode == 0)
             {
                 if (ds != null)
@@ -119,7 +119,7 @@ namespace RevampApi
                             }
                             if (!row.IsNull("VENDOR_ID"))
                             {
-                                strVended = row["VENDOR_ID"].ToString();
+                                strVendor = row["VENDOR_ID"].ToString();
                             }
                             if (!row.IsNull("PROCESS_DATE"))
                             {
@@ -143,7 +143,7 @@ namespace RevampApi
             if (lStatusCode != 0)
                 return null;
 
-            strVendorID = strVended;
+            strVendorID = strVendor;
             strGap = strVendorGap;
             return strExternalID;
         }

@@ -208,7 +208,7 @@ namespace RevampBrasavikService
             string strEventMessages = string.Empty;
 
             Int64 nTotalThread = 0;
-            int nItemNumber = 0;
+            int nGroupNumber = 0;
 
             // split our list based on nPatientGroup value
             CBrasavikXferList xferList = null;
@@ -330,7 +330,7 @@ namespace RevampBrasavikService
                 // declare wait handle for each 'thread'
                 List<ManualResetEvent> threadHandle = new List<ManualResetEvent>();
 
-                nItemNumber = 0;
+                nGroupNumber = 0;
                 foreach (DataRow dr1 in ds_PatientList.Tables[0].Rows)
                 {
                     // A full group is queued only when the next row arrives, so it is sent before
@@ -338,12 +338,12 @@ namespace RevampBrasavikService
                     if (xferList.Count >= m_nPatientGroup)   //start new thread after exceed threshold per group
                     {
                         threadHandle.Add(new ManualResetEvent(false));  // add new handle for new group
-                        // nItemNumber always equals the number of handles already added, so it
+                        // nGroupNumber always equals the number of handles already added, so it
                         // indexes the handle just created.
-                        xferList.QueueTransfer(threadHandle[nItemNumber]);
+                        xferList.QueueTransfer(threadHandle[nGroupNumber]);
 
                         xferList = new CBrasavikXferList(m_strBaseAddress, m_strCredentials);    // create new group list
-                        nItemNumber++; // proceed with new wait handle for the next time
+                        nGroupNumber++; // proceed with new wait handle for the next time
                     }
 
                     xferItem = new CBrasavikXferItem();
@@ -381,10 +381,10 @@ namespace RevampBrasavikService
                     if (xferList.Count > 0)
                     {
                         threadHandle.Add(new ManualResetEvent(false));  // really last loop
-                        xferList.QueueTransfer(threadHandle[nItemNumber]);
+                        xferList.QueueTransfer(threadHandle[nGroupNumber]);
 
                         xferList = new CBrasavikXferList(m_strBaseAddress, m_strCredentials);    // create new group list
-                        nItemNumber++; // proceed with new wait handle for the next time
+                        nGroupNumber++; // proceed with new wait handle for the next time
                     }
                 }
 

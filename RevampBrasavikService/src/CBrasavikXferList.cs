@@ -126,7 +126,7 @@ namespace RevampBrasavikService
 				// in the encoded form the API expects.
 				client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", m_strCredentials);
 
-				HttpResponseMessage retPost = null;
+				HttpResponseMessage retGet = null;
 			
 				//
 				//	Loop thru the work items and process them.
@@ -140,12 +140,12 @@ namespace RevampBrasavikService
 						// by ProcessDate formatted with String.Format's default formatting.
 						strApiUri = "v1/patients/{0}/data/sessions?noOfDays={1}&endDate={2}";
 						strApiUri = String.Format(strApiUri, itemXfer.ExternalID, itemXfer.DaysGap, itemXfer.ProcessDate);
-						retPost = await client.GetAsync(strApiUri);
-						if (retPost.IsSuccessStatusCode)
+						retGet = await client.GetAsync(strApiUri);
+						if (retGet.IsSuccessStatusCode)
 						{
 							try
 							{
-								retLookPatient = await retPost.Content.ReadAsAsync<CLookupMainResponse>();
+								retLookPatient = await retGet.Content.ReadAsAsync<CLookupMainResponse>();
 								//
 								//	Determine if there are values for the xfer.
 								if (ValidateLookupResponse(itemXfer.ExternalID, ref retLookPatient) == true)

@@ -69,7 +69,7 @@ namespace RevampBrasavikService
             //End of encrypt connection string.
 
             string ConnString = string.Empty;
-            bool nAuditFlag = false;
+            bool bAuditFlag = false;
 
             try
             {
@@ -81,7 +81,7 @@ namespace RevampBrasavikService
                 ConnString = ConfigurationManager.ConnectionStrings[sAppEnv]?.ToString() ?? throw new ConfigurationErrorsException(sAppEnv);
                 // Auditing is on only when AUDIT is exactly "1"; a missing key or any other value
                 // turns it off.
-                nAuditFlag = (ConfigurationManager.AppSettings["AUDIT"] == "1") ? true : false;
+                bAuditFlag = (ConfigurationManager.AppSettings["AUDIT"] == "1") ? true : false;
 
             }
             catch (ConfigurationErrorsException cex)
@@ -172,9 +172,9 @@ namespace RevampBrasavikService
             AutoResetEvent autoEvent = new AutoResetEvent(false);
             // The callback runs on thread-pool threads. If a run takes longer than the period, the
             // next run can overlap it.
-            CServiceTimer ContTimer = new CServiceTimer();
+            CServiceTimer serviceTimer = new CServiceTimer();
 
-            TimerCallback tmCallback = new TimerCallback(ContTimer.OnTimer);
+            TimerCallback tmCallback = new TimerCallback(serviceTimer.OnTimer);
 
             // Due time is the first delay and period the repeat delay, both in milliseconds. The
             // timer is kept in a field so it stays referenced while the service runs; OnStop
@@ -203,12 +203,12 @@ namespace RevampBrasavikService
             string sTimerThreadPoolInterval = string.Empty;
             long nError = 0;
             string sError = string.Empty;
-            CDataParameterList BrasavikList = new CDataParameterList("", "", 0);
-            CDataSet cl = new CDataSet();
+            CDataParameterList paramList = new CDataParameterList("", "", 0);
+            CDataSet cds = new CDataSet();
 
             // nError is non-zero when the stored procedure call fails. In that case the method
             // returns false and the caller falls back to configuration.
-            DataSet ds = cl.GetOracleDataSet(cnn, "PCK_UTL_PARAMETERS.GetSystemParametersRS", BrasavikList, out nError, out sError);
+            DataSet ds = cds.GetOracleDataSet(cnn, "PCK_UTL_PARAMETERS.GetSystemParametersRS", paramList, out nError, out sError);
 
             if (nError == 0)
             {

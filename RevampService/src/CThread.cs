@@ -19,7 +19,7 @@ namespace RevampService
         public static int ThreadCount=0;
         public static int ThreadMax = 0;
 
-        public ManualResetEvent eventX;
+        public ManualResetEvent eventDone;
 
         public CThread(int nThreadMax)
         {
@@ -60,9 +60,9 @@ namespace RevampService
             // resets the shared counters.
             if (ThreadCount == ThreadMax)
             {
-                if (eventX != null)
+                if (eventDone != null)
                 {
-                    eventX.Set();
+                    eventDone.Set();
                     ThreadCount = 0;
                     ThreadMax = 0;
                 }

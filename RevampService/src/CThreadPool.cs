@@ -27,7 +27,7 @@ namespace RevampService
             // One work item per CThread; each also receives this count as its ThreadMax.
             nThreadMax = 572;
 
-            ManualResetEvent eventX = new ManualResetEvent(false);
+            ManualResetEvent eventDone = new ManualResetEvent(false);
             CThread[] aryThreadList = new CThread[nThreadMax];
 
             int nIndex = 0;
@@ -36,14 +36,14 @@ namespace RevampService
             {
                 aryThreadList[nIndex] = new CThread(nThreadMax);
                 // All instances share one event so the last finishing item wakes the waiter.
-                aryThreadList[nIndex].eventX = eventX;
+                aryThreadList[nIndex].eventDone = eventDone;
             }
 
             for (nIndex = 0; nIndex < nThreadMax; nIndex++)
                 ThreadPool.QueueUserWorkItem(new WaitCallback(aryThreadList[nIndex].DoWork));
 
             // Blocks the timer callback with no timeout until the final work item sets the event.
-            eventX.WaitOne(Timeout.Infinite, true);
+            eventDone.WaitOne(Timeout.Infinite, true);
 
             return (true);
         }

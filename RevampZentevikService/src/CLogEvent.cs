@@ -99,7 +99,7 @@ namespace RevampZentevikService
          // decides whether that lookup runs; a missing key throws on ToString.
          string strSource = ConfigurationManager.AppSettings["ServiceName"].ToString();
          string strLogFile = "Application";
-         string strMchList = string.Empty;
+         string strMessage = string.Empty;
          // Create an instance of CServiceConfig.
          if (!String.IsNullOrEmpty(strSource))
          {
@@ -121,9 +121,9 @@ namespace RevampZentevikService
          } 
 
          // A value outside the enum range throws IndexOutOfRangeException.
-         strMchList = EventMessages[(int)eMsg];
+         strMessage = EventMessages[(int)eMsg];
 
-         EventLog.WriteEntry(strSource, strMchList, etType);
+         EventLog.WriteEntry(strSource, strMessage, etType);
       }
 
       /// <summary>

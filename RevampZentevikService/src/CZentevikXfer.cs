@@ -104,7 +104,7 @@ namespace RevampZentevikService
 
             if (objFileInfo.Extension.ToLower() == ".xml")
             {
-               int tempnPatientCount = 0;
+               int nPatCountInFile = 0;
 
                // The counts come from a text scan separate from this parse, so they can differ
                // from the number of patients queued.
@@ -175,7 +175,7 @@ namespace RevampZentevikService
 
                         oTransferList.Add(oXferItem);
                         nTotalPatientsProcessed++;
-                        tempnPatientCount++;
+                        nPatCountInFile++;
                      }
                      else { xReader.Read(); }
                   }
@@ -202,7 +202,7 @@ namespace RevampZentevikService
                }
 
                // Save file data
-               SaveFileData(objFileInfo.Name, objFileInfo.FullName, tempnPatientCount, lPatientNodeCount, lProfileNodeCount, lAttrNodeCount,
+               SaveFileData(objFileInfo.Name, objFileInfo.FullName, nPatCountInFile, lPatientNodeCount, lProfileNodeCount, lAttrNodeCount,
                   lTimeZoneNodeCount, lPrescriptionNodeCount, lDaysNodeCount, lSessionsNodeCount);
 
                // Delete XML file.
@@ -263,7 +263,7 @@ namespace RevampZentevikService
       {
          bool bResult = false;
          string strLogMsg = string.Empty;
-         string strPatientList = string.Empty;
+         string strListCapacity = string.Empty;
          Int64 lErrCode = 0;
          string strErrMsg = string.Empty;
 
@@ -292,7 +292,7 @@ namespace RevampZentevikService
                            case "ZENTEVIK_SVC_LIST_CAPACITY":
                               // Later rows override earlier ones, so the last
                               // ZENTEVIK_SVC_LIST_CAPACITY row wins.
-                              strPatientList = strValue;
+                              strListCapacity = strValue;
                               break;
                         }
                      }
@@ -300,7 +300,7 @@ namespace RevampZentevikService
 
                   // This runs once per table, and the capacity is never cleared, so a value found
                   // in an earlier table carries into later tables.
-                  if (string.IsNullOrEmpty(strPatientList))
+                  if (string.IsNullOrEmpty(strListCapacity))
                   {
                      strLogMsg = "Unable to read list capacity setting from database. Switching to config file...";
 
@@ -323,7 +323,7 @@ namespace RevampZentevikService
                      evt.EventMessages[(int)CLogEvent.EventMessage.nDETAIL_MESSAGE] = strLogMsg;
                      evt.LogEvent(CLogEvent.EventMessage.nDETAIL_MESSAGE, EventLogEntryType.Warning);
                   }
-                  else { m_nPatientGroup = Convert.ToInt32(strPatientList); }
+                  else { m_nPatientGroup = Convert.ToInt32(strListCapacity); }
 
 
                   // Get Data Dir. Not part of the DB configs. Local directory where zentevik files are downloaded.

@@ -147,8 +147,8 @@ namespace RevampZentevikService
 
             AutoResetEvent autoEvent = new AutoResetEvent(false);
 
-            CServiceTimer Timer = new CServiceTimer();
-            TimerCallback timerCB = new TimerCallback(Timer.OnTimer);
+            CServiceTimer serviceTimer = new CServiceTimer();
+            TimerCallback timerCB = new TimerCallback(serviceTimer.OnTimer);
 
             // The timer is kept in a field so it is not garbage-collected; OnStop disposes it.
             m_Timer = new System.Threading.Timer(timerCB, autoEvent, nTimerStartInterval, nTimerThreadPoolInterval);

@@ -75,8 +75,8 @@ namespace RevampApi.App_Code.AppModel
             // switch below must use the same names.
             ParamList.AddInputParameter("pi_vParamList", "BRASAVIK_AVX_BASEADDRESS,BRASAVIK_AVX_CREDENTIALS");
 
-            CDataSet DataSet = new CDataSet();
-            DataSet ds = DataSet.GetOracleDataSet(cDataConnection, "PCK_UTL_PARAMETERS.GetSystemParametersRS", ParamList, out lStatusCode, out strStatusComment);
+            CDataSet cDataSet = new CDataSet();
+            DataSet ds = cDataSet.GetOracleDataSet(cDataConnection, "PCK_UTL_PARAMETERS.GetSystemParametersRS", ParamList, out lStatusCode, out strStatusComment);
             if (lStatusCode == 0)
             {
                 if (ds != null)
@@ -335,8 +335,8 @@ namespace RevampApi.App_Code.AppModel
         //----------------------------------------------------------------
         private void ProcessCPAPData(string strPatientID, string strExternalID, List<CSessionData> lstSessionData, ref PatientLookupResponse rsp)
         {
-            long plRsultRecordCount = 0;
-            long plTmpRsultRecordCount = 0;
+            long lResultRecordCount = 0;
+            long lSavedRecordCount = 0;
             long lStatusCode = 0;
             string strStatusComment = string.Empty;
             CDataConnection cDataConnection = null;
@@ -505,7 +505,7 @@ namespace RevampApi.App_Code.AppModel
                 //Save CCPAP data
                 if (cpap.MinOfUse != "0")
                 {
-                    plTmpRsultRecordCount = cpap.Save(ref cDataConnection, ref lStatusCode, ref strStatusComment);
+                    lSavedRecordCount = cpap.Save(ref cDataConnection, ref lStatusCode, ref strStatusComment);
                     // The first failed save stops the loop. Sessions already saved stay saved, and
                     // recordCount is left unset on this path.
                     if (lStatusCode != 0)
@@ -515,14 +515,14 @@ namespace RevampApi.App_Code.AppModel
                         cDataConnection.Close();
                         return;
                     }
-                    plRsultRecordCount += plTmpRsultRecordCount;
+                    lResultRecordCount += lSavedRecordCount;
                 }
             }
 
             cDataConnection.Close();
 
             // The count is written only after every save succeeds.
-            rsp.recordCount = plRsultRecordCount;
+            rsp.recordCount = lResultRecordCount;
         }
 
         /// <summary>
@@ -533,7 +533,7 @@ namespace RevampApi.App_Code.AppModel
         {
             PatientIDSearchResponse pSrchResp = new PatientIDSearchResponse();
             string szErrorMsg = string.Empty;
-            CSearchPatientIDMainResponse lkupMainRsp = null;
+            CSearchPatientIDMainResponse srchMainRsp = null;
             string szUrl = string.Empty;
             string szSerialNo = string.Empty;
             string szDOB = string.Empty;
@@ -566,7 +566,7 @@ namespace RevampApi.App_Code.AppModel
                     response = client.GetAsync(szUrl).Result;
                     if (response.IsSuccessStatusCode)
                     {
-                        lkupMainRsp = response.Content.ReadAsAsync<CSearchPatientIDMainResponse>().Result;
+                        srchMainRsp = response.Content.ReadAsAsync<CSearchPatientIDMainResponse>().Result;
                     }
                     else
                     {
@@ -604,20 +604,20 @@ namespace RevampApi.App_Code.AppModel
                 }
             }
 
-            if (lkupMainRsp != null)
+            if (srchMainRsp != null)
             {
-                if (lkupMainRsp.Response != null)
+                if (srchMainRsp.Response != null)
                 {
-                    if (lkupMainRsp.Response.responseDesc == "SUCCESS")
+                    if (srchMainRsp.Response.responseDesc == "SUCCESS")
                     {
                         // The vendor returns at most one match, so the result list holds zero or
                         // one entry. patientData restates the search keys because the response
                         // carries no patient details.
-                        if (lkupMainRsp.Response.searchResult != null)
+                        if (srchMainRsp.Response.searchResult != null)
                         {
                             PatientIDSearchResult tmpSrchRes = new PatientIDSearchResult();
                             tmpSrchRes.patientData = "Device Serial No.: " + szSerialNo + "; DOB: " + szDOB;
-                            tmpSrchRes.externalPatientID = lkupMainRsp.Response.searchResult.ecn;
+                            tmpSrchRes.externalPatientID = srchMainRsp.Response.searchResult.ecn;
                             pSrchResp.searchResult.Add(tmpSrchRes);
                         }
                         else
@@ -629,7 +629,7 @@ namespace RevampApi.App_Code.AppModel
                     else
                     {
                         pSrchResp.statusCode = 1;
-                        pSrchResp.statusComment = lkupMainRsp.Response.responseDesc;
+                        pSrchResp.statusComment = srchMainRsp.Response.responseDesc;
                     }
                 }
                 else

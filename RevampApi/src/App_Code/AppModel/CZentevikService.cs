@@ -49,7 +49,7 @@ namespace RevampApi.App_Code.AppModel
             string strStatusComment = string.Empty;
             PatientIDSearchResponse pSrchResp = new PatientIDSearchResponse();
             string strPatientId = string.Empty;
-            string strModelNo = string.Empty;
+            string strClinicID = string.Empty;
             string strSerialNo = string.Empty;
             string strExternalPatientId = string.Empty;
             string strPatientData = string.Empty;
@@ -64,7 +64,7 @@ namespace RevampApi.App_Code.AppModel
             }
 
             strSerialNo = lstPatientData[0];
-            strModelNo = lstPatientData[1];
+            strClinicID = lstPatientData[1];
 
             szConnstring = ConfigurationManager.ConnectionStrings["DBConnString"].ConnectionString;
             if (ConfigurationManager.AppSettings["AUDIT"] == "1")
@@ -82,10 +82,10 @@ namespace RevampApi.App_Code.AppModel
 
             CDataParameterList ParamList = new CDataParameterList(String.Empty, String.Empty, 0);
             ParamList.AddInputParameter("pi_vDeviceSN", strSerialNo);
-            ParamList.AddInputParameter("pi_vClinicID", strModelNo);
+            ParamList.AddInputParameter("pi_vClinicID", strClinicID);
 
-            CDataSet DataSet = new CDataSet();
-            DataSet ds = DataSet.GetOracleDataSet(cDataConnection, "PCK_API.SearchExternalIDWithZentevik", ParamList, out lStatusCode, out strStatusComment);
+            CDataSet cDataSet = new CDataSet();
+            DataSet ds = cDataSet.GetOracleDataSet(cDataConnection, "PCK_API.SearchExternalIDWithZentevik", ParamList, out lStatusCode, out strStatusComment);
             // The procedure's status is copied through even when it failed, so the caller sees the
             // database's own message.
             pSrchResp.statusCode = lStatusCode;
