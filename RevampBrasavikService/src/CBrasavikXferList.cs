@@ -321,9 +321,6 @@ namespace RevampBrasavikService
 		/// </summary>
 		private void ProcessCPAPData(string strPatientID, string strExternalID, List<CSessionData> lstSessionData, ref DataAccess.CDataConnection cnn, ref CLogEvent evt)
 		{
-			long retRec = 0, retRecCPAP = 0;
-			string strEvtMsg = string.Empty;
-
 			foreach (CSessionData sessionDt in lstSessionData)
 			{
 				CCPAP objCPAP = new CCPAP();
@@ -472,14 +469,13 @@ namespace RevampBrasavikService
 				{
 					// Save reports failure through the shared status fields, which then hold the
 					// reason.
-					retRecCPAP = objCPAP.Save(ref cnn, ref m_lStatusCode, ref m_strStatusComment);
+					objCPAP.Save(ref cnn, ref m_lStatusCode, ref m_strStatusComment);
 					if (m_lStatusCode != 0)
 					{
 						evt.LogEvent(CLogEvent.EventMessage.nERROR_CPAP_SAVE_FAILED, EventLogEntryType.Error);
 
 						return;
 					}
-					retRec = retRec + retRecCPAP;
 				}
 			}
 		}

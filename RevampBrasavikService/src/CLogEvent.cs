@@ -106,7 +106,7 @@ namespace RevampBrasavikService
                 strSource = svcConfig.ServiceName;
             }
 
-            strSource = (string)CDataUtils2.SanitizeXSS(strSource);
+            strSource = CDataUtils2.SanitizeXSS(strSource);
 
             // Creating a source needs administrative rights, and a new source may not be usable
             // until it has registered.

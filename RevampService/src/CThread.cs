@@ -45,7 +45,7 @@ namespace RevampService
             {
                 strDBConnect = System.Configuration.ConfigurationManager.ConnectionStrings["DBConnString"].ToString();
             }
-            catch (Exception dEX)
+            catch (Exception)
             {
                 lgLogEvent.LogEvent("An thread error occurred while accessing the Revamp service configuration file.", EventLogEntryType.Error);
 

@@ -35,7 +35,7 @@ namespace RevampService
                     oConfig.Save(ConfigurationSaveMode.Full);
                 }
             }
-            catch (Exception dEx)
+            catch (Exception)
             {
                 CLogEvent leLogEvent = new CLogEvent();
                 leLogEvent.LogEvent("An error occurred while accessing the Revamp service configuration file. Unable to process clinic data!", EventLogEntryType.Error);
@@ -47,7 +47,7 @@ namespace RevampService
             {
                 strDBConnect = System.Configuration.ConfigurationManager.ConnectionStrings["DBConnString"].ToString();
             }
-            catch (Exception dEx)
+            catch (Exception)
             {
                 CLogEvent leLogEvent = new CLogEvent();
                 leLogEvent.LogEvent("An error occurred while accessing the Revamp service configuration file. Unable to process clinic data!", EventLogEntryType.Error);
@@ -79,7 +79,7 @@ namespace RevampService
                 CLogEvent lgLogEvent = new CLogEvent();
                 lgLogEvent.LogEvent("ntimerStartInterval ntimerThreadPoolInterval " + Convert.ToString(nTimerStartInterval) + "  " + Convert.ToString(nTimerThreadPoolInterval), EventLogEntryType.Information);
             }
-            catch (Exception dEx)
+            catch (Exception)
             {
                 // Default to 5 seconds
                 nTimerStartInterval = 5000;

@@ -208,10 +208,8 @@ namespace RevampZentevikService
                 dbconn = ConfigurationManager.ConnectionStrings[strDBConnString]?.ConnectionString ?? throw new ConfigurationErrorsException(strDBConnString);
                 audit = ConfigurationManager.AppSettings["AUDIT"] == "1" ? true : false;
             }
-            catch (ConfigurationErrorsException exc)
+            catch (ConfigurationErrorsException)
             {
-                if (exc != null)
-                { }
                 evt.LogEvent(CLogEvent.EventMessage.nERROR_CONFIG_FILE, EventLogEntryType.Error);
                 return false;
             }
@@ -269,12 +267,10 @@ namespace RevampZentevikService
                     session.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any SFTP failure is logged and the method still returns bFound, so files
                 // downloaded before the error are still processed.
-                if (ex != null) { }
-
                 evt.LogEvent(CLogEvent.EventMessage.nERROR_SFTP_GETFILES, EventLogEntryType.Error);
             }
 

@@ -37,13 +37,8 @@ namespace RevampZentevikService
             strConnString = ConfigurationManager.ConnectionStrings[strCnxName]?.ConnectionString ?? throw new ConfigurationErrorsException(strCnxName);
             bAudit = (ConfigurationManager.AppSettings["AUDIT"] == "1");
          }
-         catch (ConfigurationErrorsException ex)
+         catch (ConfigurationErrorsException)
          {
-            if (ex != null)
-            {
-
-            }
-
             objLog.LogEvent(CLogEvent.EventMessage.nERROR_THREAD_CONFIG_FILE, EventLogEntryType.Error);
             return false;
          }

@@ -60,13 +60,8 @@ namespace RevampZentevikService
             strConnString = ConfigurationManager.ConnectionStrings[strCnxName]?.ConnectionString ?? throw new ConfigurationErrorsException(strCnxName);
             bAudit = (ConfigurationManager.AppSettings["AUDIT"] == "1");
          }
-         catch (ConfigurationErrorsException ex)
+         catch (ConfigurationErrorsException)
          {
-            if (ex != null)
-            {
-
-            }
-
             objLog.LogEvent(CLogEvent.EventMessage.nERROR_THREAD_CONFIG_FILE, EventLogEntryType.Error);
             return false;
          }
@@ -385,13 +380,8 @@ namespace RevampZentevikService
             strConnString = ConfigurationManager.ConnectionStrings[strCnxName].ConnectionString;
             bAudit = (ConfigurationManager.AppSettings["AUDIT"] == "1");
          }
-         catch (ConfigurationErrorsException ex)
+         catch (ConfigurationErrorsException)
          {
-            if (ex != null)
-            {
-
-            }
-
             objLog.LogEvent(CLogEvent.EventMessage.nERROR_THREAD_CONFIG_FILE, EventLogEntryType.Error);
             return;
          }

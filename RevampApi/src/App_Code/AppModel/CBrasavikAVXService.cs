@@ -210,15 +210,13 @@ namespace RevampApi.App_Code.AppModel
             CLookupMainResponse lkupMainRsp = null;
             string szUrl = string.Empty;
             string szEndDate = string.Empty;
-            string szDays = string.Empty;
 
             szEndDate = dtProcessDate.ToString("yyyy-MM-dd");
-            szDays = strGap;
 
             szUrl = "v1/patients/{0}/data/sessions?noOfDays={1}&endDate={2}";
             // The values go into the URL without escaping, so an external ID holding '/', '?' or
             // '&' changes the path or the query.
-            szUrl = string.Format(szUrl, strExternalID, szDays, szEndDate);
+            szUrl = string.Format(szUrl, strExternalID, strGap, szEndDate);
 
             using (var client = new HttpClient())
             {

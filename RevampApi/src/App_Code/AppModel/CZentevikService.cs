@@ -48,7 +48,6 @@ namespace RevampApi.App_Code.AppModel
             long lStatusCode = 0;
             string strStatusComment = string.Empty;
             PatientIDSearchResponse pSrchResp = new PatientIDSearchResponse();
-            string strPatientId = string.Empty;
             string strClinicID = string.Empty;
             string strSerialNo = string.Empty;
             string strExternalPatientId = string.Empty;
