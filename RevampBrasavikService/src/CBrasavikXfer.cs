@@ -217,8 +217,8 @@ namespace RevampBrasavikService
             // read db connection string from config
             try
             {
-                string strAppEnv = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
-                strRevampConnStr = ConfigurationManager.ConnectionStrings[strAppEnv]?.ConnectionString ?? throw new ConfigurationErrorsException(strAppEnv);
+                string strConnStringName = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
+                strRevampConnStr = ConfigurationManager.ConnectionStrings[strConnStringName]?.ConnectionString ?? throw new ConfigurationErrorsException(strConnStringName);
 
                 string strAudit = ConfigurationManager.AppSettings["AUDIT"];
                 // Only the exact value "1" turns auditing on; a missing key turns it off.

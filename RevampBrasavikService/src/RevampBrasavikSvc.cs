@@ -75,10 +75,10 @@ namespace RevampBrasavikService
             {
                 // The connection string name is the APP_TARGET_ENV setting with a prefix, so the
                 // value "PROD" selects "DBConnString_PROD".
-                string sAppEnv = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
+                string sConnStringName = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
                 // If no connection string has that name, that is a configuration error, which
                 // fails the start.
-                ConnString = ConfigurationManager.ConnectionStrings[sAppEnv]?.ToString() ?? throw new ConfigurationErrorsException(sAppEnv);
+                ConnString = ConfigurationManager.ConnectionStrings[sConnStringName]?.ToString() ?? throw new ConfigurationErrorsException(sConnStringName);
                 // Auditing is on only when AUDIT is exactly "1"; a missing key or any other value
                 // turns it off.
                 bAuditFlag = (ConfigurationManager.AppSettings["AUDIT"] == "1") ? true : false;

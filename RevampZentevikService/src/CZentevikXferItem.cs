@@ -151,15 +151,15 @@ namespace RevampZentevikService
             oParamList.AddInputParameter("pi_vMiddleName", PatMiddleName);
             oParamList.AddInputParameter("pi_vFacilityID", PatFacilityID);
             CDataSet oRetSet = new CDataSet();
-            DataSet oErrorCodeSet = oRetSet.GetOracleDataSet(conn, "PCK_XFER.ImportZentevikPatientRS", oParamList, out lErrorCode, out strErrorMessage);
+            DataSet oResultSet = oRetSet.GetOracleDataSet(conn, "PCK_XFER.ImportZentevikPatientRS", oParamList, out lErrorCode, out strErrorMessage);
             if (lErrorCode == 0)
             {
-                if (oErrorCodeSet != null)
+                if (oResultSet != null)
                 {
 
                     // Every row of every returned table is read; if several rows carry values, the
                     // last non-null one wins for each field.
-                    foreach (DataTable oTable in oErrorCodeSet.Tables)
+                    foreach (DataTable oTable in oResultSet.Tables)
                     {
                         foreach (DataRow oData in oTable.Rows)
                         {

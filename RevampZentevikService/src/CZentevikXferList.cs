@@ -41,9 +41,9 @@ namespace RevampZentevikService
             try
             {
                 //  PATH: get environment
-                string strEnv = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
+                string strConnStringName = "DBConnString_" + ConfigurationManager.AppSettings["APP_TARGET_ENV"];
                 //  PATH: construct connection string based on environment
-                ConnectionStringSettings oConnSetting = ConfigurationManager.ConnectionStrings[strEnv];
+                ConnectionStringSettings oConnSetting = ConfigurationManager.ConnectionStrings[strConnStringName];
                 if (oConnSetting == null)
                 {
                     // PATH1: connection string missing. stop processing and log error
